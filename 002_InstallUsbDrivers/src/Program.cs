@@ -41,8 +41,8 @@ namespace InstallUsbDrivers
                 bool is64_bit = IntPtr.Size == 8;
                 string computer;
                 // args[0] must end with a path separator, since the subfolder name is appended
-                // directly; the quotes keep a path with spaces as one file name for Process.Start.
-                string cmd1 = $"\"{args[0]}SyberioScope_USB_Driver_PID1004\\InstallDriver.exe\"";
+                // directly; Process.Start takes the whole string as one file name, spaces included.
+                string cmd1 = $"{args[0]}SyberioScope_USB_Driver_PID1004\\InstallDriver.exe";
                 Trace.WriteLine(string.Format("Installing LibUsbK USB driver (PID = 1004), path = {0}.", cmd1));
                 Results.WriteLine(string.Format("Installing LibUsbK USB driver (PID = 1004), path = {0}.", cmd1));
                 // Flushed so the log shows which installer was started even if the process hangs
@@ -57,7 +57,7 @@ namespace InstallUsbDrivers
                     $"Installed LibUsbK USB driver (PID = 1004).  Exit code = {ecode}.";
                 Results.WriteLine(installedLog1);
 
-                string cmd2 = $"\"{args[0]}SyberioScope_USB_Driver_PID8613\\InstallDriver.exe\"";
+                string cmd2 = $"{args[0]}SyberioScope_USB_Driver_PID8613\\InstallDriver.exe";
                 Results.WriteLine(string.Format("Installing LibUsbK USB driver (PID = 8613), path = {0}.", cmd2));
                 Process p2 = Process.Start(cmd2);
                 p2.WaitForExit();

@@ -12,7 +12,7 @@ using System.Globalization;
 using System.Management;
 using libusbK;
 
-using MT9P031_Types;
+using static SyroVik_ns.MT9P031_Types;
 using System.Diagnostics.Contracts;
 using System.Runtime.CompilerServices;
 
@@ -308,13 +308,13 @@ namespace SyroVik_ns
 
             // The current timeout is read, the new one set, then read back. The method returns
             // false at the first failing policy call. The final read's value is not compared.
-            if (!usbCoreFuncs.GetPipePolicy(pipeID, (int)PIPE_TYPE.PIPE_TRANSFER_TIMEOUT, ref valueLen, value))
+            if (!usbCoreFuncs.GetPipePolicy(pipeID, (int)PipePolicyType.PIPE_TRANSFER_TIMEOUT, ref valueLen, value))
             {
                 return false;
             }
 
             value[0] = pipeTimeoutMilliseconds;
-            if (!usbCoreFuncs.SetPipePolicy(pipeID, (int)PIPE_TYPE.PIPE_TRANSFER_TIMEOUT,
+            if (!usbCoreFuncs.SetPipePolicy(pipeID, (int)PipePolicyType.PIPE_TRANSFER_TIMEOUT,
                                         Marshal.SizeOf(typeof(Int32)), value))
             {
                 return false;
@@ -322,7 +322,7 @@ namespace SyroVik_ns
 
             value[0] = -2;
             valueLen = Marshal.SizeOf(typeof(Int32));
-            if (!usbCoreFuncs.GetPipePolicy(pipeID, (int)PIPE_TYPE.PIPE_TRANSFER_TIMEOUT, ref valueLen, value))
+            if (!usbCoreFuncs.GetPipePolicy(pipeID, (int)PipePolicyType.PIPE_TRANSFER_TIMEOUT, ref valueLen, value))
             {
                 return false;
             }

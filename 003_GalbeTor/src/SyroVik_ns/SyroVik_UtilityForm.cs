@@ -1,0 +1,8 @@
+using System.Windows.Forms;
+
+namespace SyroVik_ns
+{
+    internal class SyroVik_UtilityForm : Form
+    {
+    }
+}
