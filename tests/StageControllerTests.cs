@@ -77,9 +77,11 @@ public class StageControllerTests
         Assert.True(stage.MoveYStageToAbsolutePositionMillimeters(-10.5f));
         Assert.True(stage.GetAbsoluteYPositionMillimeters(ref millimeters));
         Assert.Equal(-10.5f, millimeters, 3);
-        Assert.True(stage.MoveZStageToAbsolutePositionMicroSteps(1200));
+        Assert.True(stage.MoveZStageToAbsolutePositionMicroSteps(18215));
         Assert.True(stage.GetAbsoluteZPositionMicroSteps(ref steps));
-        Assert.Equal(1200, steps);
+        Assert.Equal(18215, steps);
+        Assert.True(stage.GetAbsoluteZPositionMillimeters(ref millimeters));
+        Assert.Equal(0.99998f, millimeters, 5);
         Assert.True(stage.MoveZStageToAbsolutePositionMillimeters(2.0f));
         Assert.True(stage.GetAbsoluteZPositionMillimeters(ref millimeters));
         Assert.Equal(2.0f, millimeters, 3);

@@ -232,6 +232,11 @@ public class SyroVikTests
         Assert.Equal(76.0, SyroVik.ExposureTimeMilliseconds(0, 1000), 6);
         Assert.Equal(190.0, SyroVik.ExposureTimeMilliseconds(23, 1000), 6);
         Assert.Equal(76.0.ToString("F3"), SyroVik.GetExposureMultiplierText(0, 1000));
+        for (int speed = 1; speed < SyroVik.GetPixelClockDescriptionCount(); speed++)
+        {
+            // The row time grows as the pixel clock falls.
+            Assert.True(SyroVik.ExposureTimeMilliseconds(speed, 1000) > SyroVik.ExposureTimeMilliseconds(speed - 1, 1000), "speed " + speed);
+        }
         Assert.Equal(24, SyroVik.GetPixelClockDescriptionCount());
         Assert.Equal(MT9P031_Const.AptinaPixelClockTextValues[23], SyroVik.GetPixelClockDescription(23));
     }

@@ -1230,7 +1230,7 @@ namespace GalbeTor
 
             if (true == this.GetAbsoluteZPositionMicroSteps(ref zAbsolutePositionMicroSteps))
             {
-                float zAbsolutePositionMicrometers = StageController.ConvertZMicroStepsToMicrometers(zAbsolutePositionMicroSteps + 1);
+                float zAbsolutePositionMicrometers = StageController.ConvertZMicroStepsToMicrometers(zAbsolutePositionMicroSteps);
                 zAbsolutePositionMillimeters = zAbsolutePositionMicrometers / 1000.0f;
                 retVal = true;
             }
