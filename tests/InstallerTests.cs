@@ -6,13 +6,6 @@ using Xunit;
 
 public class InstallerTests
 {
-    static string NewFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     // Runs the program's own Main under Mono, as the installer starts it, with no console input.
     static string Run(string program, string folder)
     {
@@ -33,7 +26,7 @@ public class InstallerTests
     static string CopyUsbDrivers()
     {
         string source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UsbDrivers");
-        string folder = NewFolder();
+        string folder = TempFolder.Create();
         foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
             string target = Path.Combine(folder, file.Substring(source.Length + 1));
@@ -46,7 +39,7 @@ public class InstallerTests
     [Fact]
     public void InflateUnpacksTheCameraLibraryAndRemovesThePackedCopy()
     {
-        string folder = NewFolder();
+        string folder = TempFolder.Create();
         string x64 = Path.Combine(folder, "Binary_Files", "x64");
         Directory.CreateDirectory(x64);
         byte[] library = new byte[40000];
@@ -66,7 +59,7 @@ public class InstallerTests
     [Fact]
     public void InflateWithoutBinaryFilesReportsTheMissingDirectory()
     {
-        string folder = NewFolder();
+        string folder = TempFolder.Create();
 
         Assert.Contains("Directory not found", Run("InflateForSdkInstallation.exe", folder));
 

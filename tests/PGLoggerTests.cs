@@ -5,17 +5,10 @@ using Xunit;
 
 public class PGLoggerTests
 {
-    static string NewFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     [Fact]
     public void ByteLinesFollowTheFieldListAfterTheLabel()
     {
-        string folder = NewFolder();
+        string folder = TempFolder.Create();
         PGLogger logger = new PGLogger();
         Assert.Equal(PGLogger.PGLoggerStatusVal.OK, logger.StartLogger(Path.Combine(folder, "run.txt")).val);
         logger.fieldList.Add(new PGLogger.PGLoggerByteField(PGLogger.PGLoggerDataType.CHAR, 2));
@@ -34,7 +27,7 @@ public class PGLoggerTests
     [Fact]
     public void StartLoggerContinuesInTheNewerOfTheTwoFiles()
     {
-        string folder = NewFolder();
+        string folder = TempFolder.Create();
         string file1 = Path.Combine(folder, "run1.txt");
         string file2 = Path.Combine(folder, "run2.txt");
         File.WriteAllText(file1, "old" + Environment.NewLine);

@@ -11,13 +11,6 @@ public class StageControllerTests
     [DllImport("wsc64.dll")]
     static extern void BoardSetDeckLid(int open);
 
-    static string NewFolder()
-    {
-        string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     static StageController Connect()
     {
         StageController stage = new StageController();
@@ -134,7 +127,7 @@ public class StageControllerTests
     [Fact]
     public void StopsFanPowerAndSpeedSettingsReachTheBoard()
     {
-        string folder = NewFolder();
+        string folder = TempFolder.Create();
         StageController stage = Connect();
         stage.StartLogger(Path.Combine(folder, "traffic.log"));
 
@@ -155,7 +148,7 @@ public class StageControllerTests
     [Fact]
     public void TheTrafficLogHoldsEachCommandAndItsReply()
     {
-        string folder = NewFolder();
+        string folder = TempFolder.Create();
         StageController stage = Connect();
 
         Assert.True(stage.StartLogger(Path.Combine(folder, "traffic.log")));
@@ -169,7 +162,7 @@ public class StageControllerTests
     [Fact]
     public void WithTheDeckLidOpenMovesStopAllMotorsAndInitializationFails()
     {
-        string folder = NewFolder();
+        string folder = TempFolder.Create();
         StageController stage = Connect();
         stage.StartLogger(Path.Combine(folder, "traffic.log"));
         stage.StartErrorLogger(Path.Combine(folder, "errors.log"));
