@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Threading.Tasks;
 using Xunit;
 
 public class InstallerTests
@@ -17,9 +18,13 @@ public class InstallerTests
         using (Process process = Process.Start(startInfo))
         {
             process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
+            Task<string> output = process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(60000))
+            {
+                process.Kill();
+                Assert.Fail(program + " did not exit.");
+            }
+            return output.Result;
         }
     }
 
@@ -79,6 +84,18 @@ public class InstallerTests
         Assert.Contains("Driver package added successfully.", log);
         Assert.Contains("OS: ", log);
         Assert.Contains("Arg: " + folder + "/", log);
+    }
+
+    [Fact]
+    public void InstallUsbDriversLogsAllOfAPnputilThatWritesMoreThanAPipeHolds()
+    {
+        string folder = CopyUsbDrivers();
+        File.WriteAllText(Path.Combine(folder, "Trinamic", "pnputil.exe"),
+            "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' o\nhead -c 200000 /dev/zero | tr '\\0' e >&2\necho Driver package added successfully.\n");
+
+        Run("InstallUsbDrivers.exe", folder);
+
+        Assert.Contains("Driver package added successfully.", File.ReadAllText(Path.Combine(folder, "UsbInstallResults.txt")));
     }
 
     [Fact]

@@ -88,12 +88,11 @@ namespace InstallUsbDrivers
                 Results.WriteLine(trinamic2);
 
                 myprocess.Start();
-                myprocess.WaitForExit();
-
-                // Output is read only after exit, so an install writing more than the pipe buffer
-                // can block the tool and this wait together; standard error is redirected but
-                // never read.
+                // Standard error is drained in the background and discarded, and standard output
+                // is read to its end before the wait, so neither pipe can fill and block the tool.
+                myprocess.BeginErrorReadLine();
                 string output = myprocess.StandardOutput.ReadToEnd();
+                myprocess.WaitForExit();
 
                 Results.WriteLine($"Trinamic driver installation results: {output}");
 
