@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using GalbeTor;
 using Xunit;
 
@@ -45,6 +46,20 @@ public class PGLoggerTests
     }
 
     [Fact]
+    public void ALineOverFiveHundredBytesIsCutToFiveHundred()
+    {
+        string folder = TempFolder.Create();
+        PGLogger logger = new PGLogger();
+        logger.StartLogger(Path.Combine(folder, "run.txt"));
+
+        Assert.Equal(PGLogger.PGLoggerStatusVal.OK, logger.WriteLine(new string('\u00E9', 300)).val);
+
+        string[] lines = File.ReadAllLines(Path.Combine(folder, "run1.txt"));
+        Assert.EndsWith("(Line length over limit. Truncated.)", lines[1]);
+        Assert.InRange(Encoding.UTF8.GetByteCount(lines[1].Replace("(Line length over limit. Truncated.)", "")), 499, 500);
+    }
+
+    [Fact]
     public void APathWithoutAFolderIsRejectedAndNothingIsWritten()
     {
         PGLogger logger = new PGLogger();
@@ -53,5 +68,6 @@ public class PGLoggerTests
 
         Assert.Equal(PGLogger.PGLoggerStatusVal.ERROR, status.val);
         Assert.Equal(PGLogger.PGLoggerStatusVal.ERROR, logger.WriteLine("not started").val);
+        Assert.Equal(PGLogger.PGLoggerStatusVal.ERROR, logger.WriteLine("rx", new byte[0]).val);
     }
 }

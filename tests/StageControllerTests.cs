@@ -11,6 +11,9 @@ public class StageControllerTests
     [DllImport("wsc64.dll")]
     static extern void BoardSetDeckLid(int open);
 
+    [DllImport("wsc64.dll")]
+    static extern void BoardSetConnected(int connected);
+
     static StageController Connect()
     {
         StageController stage = new StageController();
@@ -185,6 +188,42 @@ public class StageControllerTests
         finally
         {
             BoardSetDeckLid(0);
+        }
+    }
+
+    [Fact]
+    public void WithoutRepliesThePowerCheckFailsAndInitializationDoesNotStart()
+    {
+        StageController stage = Connect();
+        BoardSetConnected(0);
+        try
+        {
+            string errorDescription;
+            Assert.False(stage.OneStepInitialization(out errorDescription));
+            Assert.Equal("The power to the axis control board is not connected.", errorDescription);
+            Assert.True(stage.failedToInitialize());
+        }
+        finally
+        {
+            BoardSetConnected(1);
+        }
+    }
+
+    [Fact]
+    public void WithoutTheSerialLibraryTheLinkDoesNotOpen()
+    {
+        string architecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+        Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", "x86");
+        try
+        {
+            StageController stage = new StageController();
+            string errorMsg;
+            Assert.False(stage.OpenCommLink(out errorMsg));
+            Assert.StartsWith("Failed to open COM port", errorMsg);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PROCESSOR_ARCHITECTURE", architecture);
         }
     }
 

@@ -1,7 +1,8 @@
 /* Stand-in for the serial library wsc64.dll: the seven Sio functions that WSC4CSerialCOM binds.
    Ports are numbered from 0 (COM1). The stage controller board of tmcl_board.c sits on COM3:
    what SioPuts sends to that port goes to the board nine bytes at a time, and its replies wait
-   in the port's receive queue. SioKeyCode refuses every key. */
+   in the port's receive queue. SioKeyCode refuses every key. BoardSetConnected unplugs the board's
+   cable for tests: it then hears nothing and sends no reply. */
 #include <string.h>
 
 #define PORT_COUNT 32
@@ -26,6 +27,12 @@ typedef struct
 } Port;
 
 static Port ports[PORT_COUNT];
+static int boardConnected = 1;
+
+void BoardSetConnected(int connected)
+{
+    boardConnected = connected;
+}
 
 static Port *OpenPort(int port)
 {
@@ -74,7 +81,7 @@ int SioPuts(int port, const unsigned char *buffer, int count)
         if (p->frameLength < FRAME_SIZE)
             continue;
         p->frameLength = 0;
-        if (port != BOARD_PORT)
+        if (port != BOARD_PORT || !boardConnected)
             continue;
         BoardCommand(p->frame, reply);
         for (j = 0; j < FRAME_SIZE && p->rxCount < QUEUE_SIZE; j++)

@@ -136,9 +136,7 @@ namespace GalbeTor {
 				// still skips its bytes.
 				offset += pglb.byteLength;
 			}
-			PvtWriteLine(logLine, includeDateTime);
-			m_status.val = PGLoggerStatusVal.OK;
-			return m_status;
+			return PvtWriteLine(logLine, includeDateTime);
 		}
 
 		/// <summary>
@@ -227,6 +225,7 @@ namespace GalbeTor {
 
 			catch (Exception e) {
 				Trace.WriteLine(String.Format("(StartLogger)Exception: {0}", e.Message));
+				if (m_fs != null) { m_fs.Close(); }
 				m_status.val = PGLoggerStatusVal.ERROR;
 				m_status.exc = e;
 				return m_status;
@@ -327,6 +326,7 @@ namespace GalbeTor {
 				catch (Exception e)
 				{
 					Trace.WriteLine(String.Format("(PvtWriteLine)Exception: {0}", e.Message));
+					if (m_fs != null) { m_fs.Close(); }
 					m_status.val = PGLoggerStatusVal.ERROR;
 					m_status.exc = e;
 					return m_status;
@@ -530,8 +530,14 @@ namespace GalbeTor {
 					pvtArrayLen = pvtUtf8Enc.GetByteCount(logOutput);
 					if (MAX_WRITE_LENGTH < pvtArrayLen)
 					{
-						// The cut line drops its own new line and ends with TRUNCATE_MSG instead.
-						logOutput = logOutput.Substring(0, TRUNCATE_WRITE_LENGTH) + TRUNCATE_MSG + Environment.NewLine;
+						// The cut line keeps at most TRUNCATE_WRITE_LENGTH bytes of UTF-8, drops its own
+						// new line and ends with TRUNCATE_MSG instead.
+						int cutLength = Math.Min(TRUNCATE_WRITE_LENGTH, logOutput.Length);
+						while (TRUNCATE_WRITE_LENGTH < pvtUtf8Enc.GetByteCount(logOutput.Substring(0, cutLength)))
+						{
+							cutLength--;
+						}
+						logOutput = logOutput.Substring(0, cutLength) + TRUNCATE_MSG + Environment.NewLine;
 						pvtArrayLen = pvtUtf8Enc.GetByteCount(logOutput);
 					}
 					pvtByteArray = pvtUtf8Enc.GetBytes(logOutput);

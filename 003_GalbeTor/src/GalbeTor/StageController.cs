@@ -428,6 +428,12 @@ namespace GalbeTor
             // the motor byte.
             NonDeckCheckSendCmd(0x01, 15, address, type, value, ref tmclReplyMessage);
 
+            // With no reply the message stays null, which counts as not connected.
+            if (null == tmclReplyMessage)
+            {
+                return false;
+            }
+
             System.Diagnostics.Trace.WriteLine(string.Format("Result of Trinamic power test: {0}", tmclReplyMessage.Value));
 
             return (20 < tmclReplyMessage.Value);

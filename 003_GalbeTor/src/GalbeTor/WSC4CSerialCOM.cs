@@ -183,9 +183,16 @@ namespace GalbeTor
             }
             else  // process architecture is not definitive.
             {
-                // After this message pWscDll is still zero, and the export lookups below still
-                // run.
                 System.Windows.Forms.MessageBox.Show("Unrecognized execution environment. Expected 32 or 64 bit.");
+            }
+
+            // Without the library there is nothing to bind, so the constructor returns with ErrorMsg
+            // set and PortOpen false.
+            if (IntPtr.Zero == pWscDll)
+            {
+                pvtErrorMsg = "The serial library could not be loaded.";
+                Trace.WriteLine(pvtErrorMsg);
+                return;
             }
 
             // Each export is looked up by its exact name. All seven delegates must be bound before
@@ -246,7 +253,8 @@ namespace GalbeTor
             {
                 //specified timeout is in milliseconds.  This function is called in 5 millisecond intervals
                 //so compute the number of attempts to do in the specified amount of time.
-                int retryCount = (int)(timeoutMilliseconds / 5);
+                // One more check than whole intervals, so a timeout under 5 ms still checks once.
+                int retryCount = (int)(timeoutMilliseconds / 5) + 1;
 
                 for (int retryAttempt = 0; retryAttempt < retryCount; retryAttempt++)
                 {
@@ -322,12 +330,12 @@ namespace GalbeTor
             // the pointer.
             fixed (byte* pData = data)
             {
-                // Always sends the whole array. Only a negative result counts as failure, and the
-                // number of bytes accepted is not returned to the caller.
+                // Sends the whole array. A negative result, or fewer bytes accepted than sent,
+                // counts as failure.
                 returnValue = SioPuts(port, pData, data.Length);
             }
 
-            if (returnValue < 0)
+            if (returnValue < data.Length)
             {
                 return false;
             }
