@@ -57,6 +57,37 @@ public class SyroVikTests
         return path;
     }
 
+    static FrameBuffer NewFrameBuffer(int count, int width, int height)
+    {
+        return new FrameBuffer(new FrameBuffer.FrameBufferParams
+        {
+            frameBufferCount = count,
+            delimiter = new byte[] { 0x01, 0xFE, 0x00, 0xFF },
+            storeAs24bppRgbBitmap = true,
+            imageWidth = width,
+            imageHeight = height
+        });
+    }
+
+    // A frame as the sensor sends it after the delimiter: each line holds one byte value, line n
+    // holding first + n.
+    static byte[] Lines(int width, int height, byte first)
+    {
+        byte[] lines = new byte[(height + 2) * (width + 1)];
+        for (int i = 0; i < lines.Length; i++)
+        {
+            lines[i] = (byte)(first + i / (width + 1) % 100);
+        }
+        return lines;
+    }
+
+    static void AppendFrame(FrameBuffer frameBuffer, int width, int height, byte first, int length)
+    {
+        byte[] lines = Lines(width, height, first);
+        frameBuffer.Append24bppRgbBitmap(new byte[] { 0x01, 0xFE, 0x00, 0xFF }, 0, 4);
+        frameBuffer.Append24bppRgbBitmap(lines, 0, Math.Min(length, lines.Length));
+    }
+
     static ulong BytesReceived(SyroVik camera)
     {
         ulong count = 0;
@@ -142,6 +173,46 @@ public class SyroVikTests
         Assert.Equal(0x0960, Register(camera, SyroVik.IMAGE_SENSOR_GLOBAL_GAIN));
         Assert.True(camera.SetWindowSize(WIDTH, HEIGHT));
         Assert.Equal(new ushort[] { 786, 992, 481, 641 }, new[] { Register(camera, 1), Register(camera, 2), Register(camera, 3), Register(camera, 4) });
+    }
+
+    [Fact]
+    public void SensorWritesFromTwoThreadsEachReachTheirOwnRegister()
+    {
+        SyroVik camera = Camera();
+        int wrongReads = 0;
+        Func<ushort, Thread> writer = registerId => new Thread(() =>
+        {
+            for (ushort value = 1; value <= 20000; value++)
+            {
+                ushort read = 0;
+                camera.ImageSensorRegisterWrite(registerId, value);
+                if (!camera.ImageSensorRegisterRead(registerId, ref read) || read != value)
+                {
+                    Interlocked.Increment(ref wrongReads);
+                }
+            }
+        });
+        Thread green = writer(SyroVik.IMAGE_SENSOR_GREEN1_GAIN);
+        Thread blue = writer(SyroVik.IMAGE_SENSOR_BLUE_GAIN);
+
+        green.Start();
+        blue.Start();
+        green.Join();
+        blue.Join();
+
+        Assert.Equal(0, wrongReads);
+    }
+
+    [Fact]
+    public void AColorChannelGainBelowOneIsRefused()
+    {
+        SyroVik camera = Camera();
+        MT9P031_Control sensor = new MT9P031_Control(new UsbK(DeviceInfo(SyroVik.PID_LSCOPE)));
+        ushort before = Register(camera, SyroVik.IMAGE_SENSOR_GREEN1_GAIN);
+
+        Assert.False(sensor.SetColorChannelGain(MT9P031_Const.GainColorChannel.Green1GainColorChannel, 0.5m));
+
+        Assert.Equal(before, Register(camera, SyroVik.IMAGE_SENSOR_GREEN1_GAIN));
     }
 
     [Fact]
@@ -242,22 +313,44 @@ public class SyroVikTests
     }
 
     [Fact]
+    public void WithTwoFrameBuffersTheFrameHandedOutIsNotTheOneBeingWritten()
+    {
+        FrameBuffer frameBuffer = NewFrameBuffer(2, WIDTH, HEIGHT);
+        byte[] frame;
+        AppendFrame(frameBuffer, WIDTH, HEIGHT, 0x20, int.MaxValue);
+        Assert.True(frameBuffer.GetLatest24bppRgbBitmapFrameBuffer(out frame));
+
+        AppendFrame(frameBuffer, WIDTH, HEIGHT, 0x40, int.MaxValue);
+        AppendFrame(frameBuffer, WIDTH, HEIGHT, 0x60, WIDTH * 10);
+
+        Assert.True(frameBuffer.GetLatest24bppRgbBitmapFrameBuffer(out frame));
+        Assert.Equal(0x41, frame[0]);
+    }
+
+    [Fact]
+    public void AFrameBufferOfAnotherSizeFillsEachRowUpToTheStride()
+    {
+        const int width = 642, height = 4, stride = 1928;
+        NewFrameBuffer(3, WIDTH, HEIGHT);
+        FrameBuffer frameBuffer = NewFrameBuffer(3, width, height);
+        byte[] frame;
+
+        AppendFrame(frameBuffer, width, height, 0x20, int.MaxValue);
+
+        Assert.True(frameBuffer.GetLatest24bppRgbBitmapFrameBuffer(out frame));
+        Assert.Equal(height * stride, frame.Length);
+        for (int row = 0; row < height; row++)
+        {
+            Assert.Equal(0x21 + row, frame[row * stride]);
+            Assert.Equal(0x21 + row, frame[row * stride + width * 3 - 1]);
+        }
+    }
+
+    [Fact]
     public void FrameBufferFindsASplitDelimiterAndHandsEachFrameOutOnce()
     {
-        byte[] delimiter = { 0x01, 0xFE, 0x00, 0xFF };
-        FrameBuffer frameBuffer = new FrameBuffer(new FrameBuffer.FrameBufferParams
-        {
-            frameBufferCount = 3,
-            delimiter = delimiter,
-            storeAs24bppRgbBitmap = true,
-            imageWidth = WIDTH,
-            imageHeight = HEIGHT
-        });
-        byte[] lines = new byte[(HEIGHT + 2) * (WIDTH + 1)];
-        for (int i = 0; i < lines.Length; i++)
-        {
-            lines[i] = (byte)(0x20 + i / (WIDTH + 1) % 100);
-        }
+        FrameBuffer frameBuffer = NewFrameBuffer(3, WIDTH, HEIGHT);
+        byte[] lines = Lines(WIDTH, HEIGHT, 0x20);
         byte[] frame;
 
         frameBuffer.Append24bppRgbBitmap(new byte[] { 0x30, 0x01, 0xFE }, 0, 3);

@@ -253,7 +253,8 @@ namespace SyroVik_ns
                     //This is the index of the frame written to (not read from)
                     latestFrameWrittenIdx = currentFrameWriteIdx;
                     // With three buffers, if frame 2 completes while frame 0 is being read, the
-                    // writer moves to 1, not 0. This needs at least two buffers; with only one,
+                    // writer moves to 1, not 0. With two, skipping would land on the frame just
+                    // completed, so the writer takes the one being read instead; with only one,
                     // the index wraps back onto the frame being read.
                     frameAvailable = true;
 
@@ -264,7 +265,7 @@ namespace SyroVik_ns
                                             : currentFrameWriteIdx;
 
                     //Skip the frame being read from, and use the next in the set to write to.
-                    if (currentFrameWriteIdx == beingReadFrameIdx)
+                    if ((currentFrameWriteIdx == beingReadFrameIdx) && (2 < fbParams.frameBufferCount))
                     {
                         //Recalculate index to the Frame_## to be written to.
                         currentFrameWriteIdx =
@@ -350,7 +351,7 @@ namespace SyroVik_ns
             /// <param name="imageHeight"></param>
             public DataBuffer24bppRgbBitmap(int imageWidth, int imageHeight)
             {
-                if (!BitMapParams.initialized)
+                if (!BitMapParams.initialized || (BitMapParams.width != imageWidth) || (BitMapParams.height != imageHeight))
                 {
                     BitMapParams.bmap = new Bitmap(imageWidth, imageHeight, PixelFormat.Format24bppRgb);
 
@@ -431,6 +432,11 @@ namespace SyroVik_ns
                             bmapDataBytes[appendDataIdx++] = sourceByte;
                             bmapDataBytes[appendDataIdx++] = sourceByte;
                             bmapDataBytes[appendDataIdx++] = sourceByte;
+                            // At the end of a row the padding up to the stride is skipped.
+                            if (appendDataIdx % BitMapParams.stride == BitMapParams.width * BitMapParams.BytesPerPixel)
+                            {
+                                appendDataIdx += BitMapParams.stride - BitMapParams.width * BitMapParams.BytesPerPixel;
+                            }
                         }
                         else
                         {

@@ -129,7 +129,7 @@ namespace SyroVik_ns
             return Write(I2C_Address, single, 1);
         }
 
-        public Boolean Write(Int32 I2C_Address, Byte[] writeData, Int32 writeLength)
+        public unsafe Boolean Write(Int32 I2C_Address, Byte[] writeData, Int32 writeLength)
         {
             Boolean ynRetVal;
             WINUSB_SETUP_PACKET setupPacket;
@@ -142,12 +142,6 @@ namespace SyroVik_ns
                 throw new InvalidOperationException(WRITE_LEN_OVER_MAX);
             }
 
-            // The copy and length are stored outside the lock, so two threads writing at once can
-            // overwrite each other's staged bytes before the transfer runs.
-            this.writeLength = writeLength;
-            // Throws if the caller's array is shorter than writeLength.
-            Array.Copy(writeData, this.writeData, writeLength);
-
             // Load up the basic structures for calling WinUsb_ControlTransfer
             setupPacket.RequestType = REQ_VENDOR;
             setupPacket.Request = VR_I2C_WRITEb3;
@@ -159,10 +153,19 @@ namespace SyroVik_ns
             // We don't want anyone else calling the drivers while we do this.
             lock (m_controlLockObj)
             {
+                // The bytes are staged inside the lock, so a write from another thread cannot
+                // replace them before this transfer runs.
+                this.writeLength = writeLength;
+                // Throws if the caller's array is shorter than writeLength.
+                Array.Copy(writeData, this.writeData, writeLength);
+
                 // Only the transfer result is returned; the transferred byte count is not checked,
                 // unlike Read.
-                ynRetVal = m_usbk.ControlTransfer(setupPacket, Marshal.UnsafeAddrOfPinnedArrayElement(this.writeData, 0),
-                    writeLength, out s32LengthTransferred, IntPtr.Zero);
+                fixed (Byte* pWriteData = this.writeData)
+                {
+                    ynRetVal = m_usbk.ControlTransfer(setupPacket, (IntPtr)pWriteData,
+                        writeLength, out s32LengthTransferred, IntPtr.Zero);
+                }
             }
             return ynRetVal;
         }
@@ -184,7 +187,7 @@ namespace SyroVik_ns
         }
 
         // readLength is to specify how many bytes to read and indicates how many read actually occurred.
-        public Boolean Read(Int32 I2C_Address, ref Byte[] readData, ref Int32 readLength)
+        public unsafe Boolean Read(Int32 I2C_Address, ref Byte[] readData, ref Int32 readLength)
         {
             Boolean ynRetVal;
             Int32 s32LengthTransferred = 0;
@@ -207,10 +210,13 @@ namespace SyroVik_ns
             // We don't want anyone else calling the drivers while we do this.
             lock (m_controlLockObj)
             {
-                // The address comes from the managed array without pinning it here, so the
-                // transfer relies on the array not moving while it runs.
-                ynRetVal = m_usbk.ControlTransfer(setupPacket, Marshal.UnsafeAddrOfPinnedArrayElement(readData, 0),
-                    readLength, out s32LengthTransferred, IntPtr.Zero);
+                // fixed pins the array, so the garbage collector cannot move it while the device
+                // writes into it.
+                fixed (Byte* pReadData = readData)
+                {
+                    ynRetVal = m_usbk.ControlTransfer(setupPacket, (IntPtr)pReadData,
+                        readLength, out s32LengthTransferred, IntPtr.Zero);
+                }
             }
 
             // This checks the actual length of the result returned, it should be the same as readLength.

@@ -114,7 +114,7 @@ namespace SyroVik_ns
     #region Public Functions
     #region XDATA Special Commands
 
-    public bool ReadXDATA(ushort u8Address, ref byte[] u8Values, ushort u8ReadCount)
+    public unsafe bool ReadXDATA(ushort u8Address, ref byte[] u8Values, ushort u8ReadCount)
     {
       // Guards the pinned-pointer transfer from writing past the end of u8Values. A zero count
       // passes this check and asks for no data.
@@ -133,15 +133,17 @@ namespace SyroVik_ns
       usbPacketA.Length = u8ReadCount; //  xData_Length
 
       int lengthTransferred = 0;
-      // The address of element 0 is taken with no explicit pin. An empty u8Values array fails
-      // here, even when the count is zero.
-      if (m_usbk.ControlTransfer(usbPacketA, Marshal.UnsafeAddrOfPinnedArrayElement(u8Values, 0), u8ReadCount, out lengthTransferred, IntPtr.Zero))
+      // fixed pins u8Values while the device writes into it.
+      fixed (byte* pValues = u8Values)
       {
-        // Returns true only when the device returns every requested byte. A short reply returns
-        // false, though the bytes it did send are already in u8Values.
-        if (u8ReadCount == (int)lengthTransferred) //  u8ReadCount=u8Values.lenght   
+        if (m_usbk.ControlTransfer(usbPacketA, (IntPtr)pValues, u8ReadCount, out lengthTransferred, IntPtr.Zero))
         {
-          return true;
+          // Returns true only when the device returns every requested byte. A short reply returns
+          // false, though the bytes it did send are already in u8Values.
+          if (u8ReadCount == (int)lengthTransferred) //  u8ReadCount=u8Values.lenght   
+          {
+            return true;
+          }
         }
       }
       return false;
@@ -243,7 +245,7 @@ namespace SyroVik_ns
       return false;
     }
 
-    public bool GetFx2FirmwareVersion(out short firmwareVersionWord)
+    public unsafe bool GetFx2FirmwareVersion(out short firmwareVersionWord)
     {
       int _transferred = 0;
       WINUSB_SETUP_PACKET _setupPacket;
@@ -254,16 +256,19 @@ namespace SyroVik_ns
       _setupPacket.Index = 0;    //  NONE!
       _setupPacket.Value = 0;  //  NONE!
       _setupPacket.Length = 2; //  xData_Length
-      if (m_usbk.ControlTransfer(_setupPacket, Marshal.UnsafeAddrOfPinnedArrayElement(_databuf, 0), 2, out _transferred, IntPtr.Zero))
+      fixed (byte* pDatabuf = _databuf)
       {
-        if (2 == _transferred)
+        if (m_usbk.ControlTransfer(_setupPacket, (IntPtr)pDatabuf, 2, out _transferred, IntPtr.Zero))
         {
-          System.Diagnostics.Trace.WriteLine("GetFx2FirmwareVersion() success: " + _databuf[0].ToString() + ", " + _databuf[1].ToString() + ".");
-          // The bytes are swapped before conversion, so _databuf[0] becomes the high byte on a
-          // little-endian host. For example, bytes {1, 2} give 0x0102 = 258.
-          byte[] _tempo = new byte[] { _databuf[1], _databuf[0] };
-          firmwareVersionWord = BitConverter.ToInt16(_tempo, 0);
-          return true;
+          if (2 == _transferred)
+          {
+            System.Diagnostics.Trace.WriteLine("GetFx2FirmwareVersion() success: " + _databuf[0].ToString() + ", " + _databuf[1].ToString() + ".");
+            // The bytes are swapped before conversion, so _databuf[0] becomes the high byte on a
+            // little-endian host. For example, bytes {1, 2} give 0x0102 = 258.
+            byte[] _tempo = new byte[] { _databuf[1], _databuf[0] };
+            firmwareVersionWord = BitConverter.ToInt16(_tempo, 0);
+            return true;
+          }
         }
       }
       System.Diagnostics.Trace.WriteLine("GetFx2FirmwareVersion() FAILED" );
@@ -304,7 +309,7 @@ namespace SyroVik_ns
     /// </summary>
     public const int GPIF_READ_CHUNK_SIZE = 512;  //  OF EACH 8-bit READ!
 
-    public bool GPIF_ReadNBytes(ushort readCountChunks, ref byte[] usbInData)
+    public unsafe bool GPIF_ReadNBytes(ushort readCountChunks, ref byte[] usbInData)
     {
       bool _result;
       // Starts at -1, so if the control transfer fails before this is set, it cannot match a zero
@@ -351,7 +356,11 @@ namespace SyroVik_ns
           // Pipe 0x82 is the EP2 IN pipe whose timeout SetAlternateInterface sets. The read
           // follows the B8 control request, so the device is already moving data when the bulk
           // read is posted.
-          _result = m_usbk.ReadPipe((byte)0x82, Marshal.UnsafeAddrOfPinnedArrayElement(usbInData, 0), _transferLength, out _transferred, IntPtr.Zero);
+          // fixed pins usbInData for the whole blocking read.
+          fixed (byte* pInData = usbInData)
+          {
+            _result = m_usbk.ReadPipe((byte)0x82, (IntPtr)pInData, _transferLength, out _transferred, IntPtr.Zero);
+          }
         }
         catch (Win32Exception w32Ex)
         {
@@ -381,7 +390,7 @@ namespace SyroVik_ns
       return false;
     }
 
-    public bool GPIF_ReadByte(out byte gpifReadByte)
+    public unsafe bool GPIF_ReadByte(out byte gpifReadByte)
     {
       int _transferred = 0;
       byte[] _databuf;
@@ -396,12 +405,15 @@ namespace SyroVik_ns
 
       // The direction bit is set, so the device returns exactly one byte in the data stage. Any
       // other count returns false with gpifReadByte set to 0.
-      if (m_usbk.ControlTransfer(usbPacket_1, Marshal.UnsafeAddrOfPinnedArrayElement(_databuf, 0), 1, out _transferred, IntPtr.Zero))
+      fixed (byte* pDatabuf = _databuf)
       {
-        if (1 == _transferred)
+        if (m_usbk.ControlTransfer(usbPacket_1, (IntPtr)pDatabuf, 1, out _transferred, IntPtr.Zero))
         {
-          gpifReadByte = _databuf[0]; //  returned byte is _databuf[0]
-          return true;
+          if (1 == _transferred)
+          {
+            gpifReadByte = _databuf[0]; //  returned byte is _databuf[0]
+            return true;
+          }
         }
       }
       gpifReadByte = 0;

@@ -414,7 +414,7 @@ namespace SyroVik_ns
         {
             public const ushort PLL_m_Factor_min = 16;
             public const ushort PLL_m_Factor_max = 256;
-            public const ushort PLL_m_Factor_bm8to15 = 0x00F0;
+            public const ushort PLL_m_Factor_bm8to15 = 0xFF00;
             /// <summary>
             /// m is shifted left by 8 so it lands in the high byte of register 17, as in the table
             /// entries 0x2E03 and the rest.
@@ -423,7 +423,7 @@ namespace SyroVik_ns
 
             public const ushort PLL_n_Divider_min = 0;
             public const ushort PLL_n_Divider_max = 63;
-            public const ushort PLL_n_Divider_bm0to5 = 0x001F;
+            public const ushort PLL_n_Divider_bm0to5 = 0x003F;
         }
 
         public static class PLLConfig2

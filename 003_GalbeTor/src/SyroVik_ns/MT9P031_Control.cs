@@ -70,7 +70,7 @@ namespace SyroVik_ns
         /// 0xB4. readDataBytes must hold at least that many bytes. The length is a byte, so one
         /// call reads at most 255 bytes.
         /// </summary>
-        public bool Read(byte firstRegisterAddress, //<<<< assume register address auto-increments
+        public unsafe bool Read(byte firstRegisterAddress, //<<<< assume register address auto-increments
                                     ref byte[] readDataBytes, ref byte readLengthBytes)
         {
             int xfer = 0;
@@ -83,18 +83,22 @@ namespace SyroVik_ns
 
             byte lengthToRead = readLengthBytes;
 
-            if (m_usbk.ControlTransfer(setupPacket,
-                //Host accepts FROM device:
-                Marshal.UnsafeAddrOfPinnedArrayElement<byte>(readDataBytes, /*index*/0),
-                lengthToRead,
-                out xfer,
-                /*overlapped*/ IntPtr.Zero))
+            // fixed pins readDataBytes while the device writes into it.
+            fixed (byte* pReadDataBytes = readDataBytes)
             {
-                // A short transfer counts as a failure, even though some bytes may already be in
-                // readDataBytes.
-                if (readLengthBytes == xfer)
+                if (m_usbk.ControlTransfer(setupPacket,
+                    //Host accepts FROM device:
+                    (IntPtr)pReadDataBytes,
+                    lengthToRead,
+                    out xfer,
+                    /*overlapped*/ IntPtr.Zero))
                 {
-                    return true;
+                    // A short transfer counts as a failure, even though some bytes may already be in
+                    // readDataBytes.
+                    if (readLengthBytes == xfer)
+                    {
+                        return true;
+                    }
                 }
             }
 
@@ -334,14 +338,16 @@ namespace SyroVik_ns
             // Column size, row size, column start, row start
             bool rslt = WriteWord16(0x04, (UInt16)columnSizeOdd);
             if (rslt)
-                WriteWord16(0x03, (UInt16)rowSizeOdd);
+                rslt = WriteWord16(0x03, (UInt16)rowSizeOdd);
             if (rslt)
-                WriteWord16(0x02, (UInt16)rightOffsetEven);
+                rslt = WriteWord16(0x02, (UInt16)rightOffsetEven);
             if (rslt)
-                WriteWord16(0x01, (UInt16)topOffsetEven);
+                rslt = WriteWord16(0x01, (UInt16)topOffsetEven);
 
-            // Stores the requested size, not the adjusted register values.
-            m_imageWindow.currentWindowSize = windowSizeElement;
+            // Stores the requested size, not the adjusted register values, and only when every
+            // write succeeded.
+            if (rslt)
+                m_imageWindow.currentWindowSize = windowSizeElement;
 
             return rslt;
         }
@@ -352,8 +358,8 @@ namespace SyroVik_ns
 
         /// <summary>
         /// Picks one of three encodings by gain range: [1, 4.125), [4.125, 8.5) and [8.5, 128]. A
-        /// gain above 128 returns false and writes nothing. An unknown channel also returns false
-        /// and writes nothing.
+        /// gain below 1 or above 128 returns false and writes nothing. An unknown channel also
+        /// returns false and writes nothing.
         /// </summary>
         public bool SetColorChannelGain(MT9P031_Const.GainColorChannel gainColorChannel,
                                                         decimal gain_1to128)
@@ -367,11 +373,11 @@ namespace SyroVik_ns
             {
                 vendorSetting = MakeLowRangeGainWord(gain_1to128);
             }
-            else if (gain_1to128 < 8.5m)
+            else if ((4.125m <= gain_1to128) && (gain_1to128 < 8.5m))
             {
                 vendorSetting = MakeMidRangeGainWord(gain_1to128);
             }
-            else if (gain_1to128 <= 128m)
+            else if ((8.5m <= gain_1to128) && (gain_1to128 <= 128m))
             {
                 vendorSetting = MakeHighRangeGainWord(gain_1to128);
             }

@@ -240,6 +240,14 @@ namespace SyroVik_ns
         {
             WINUSB_PIPE_INFORMATION pipeInfo;
 
+            // A reader still running from an earlier start is stopped and joined first, so only
+            // one thread reads the pipe.
+            if ((readISOStreamThread != null) && readISOStreamThread.IsAlive)
+            {
+                readISOStream.Cancel = true;
+                readISOStreamThread.Join();
+            }
+
             usbCoreFuncs.SetCurrentAlternateSetting(altInterfaceNum);
 
             // A copy is made for the reader thread; frameDelimiter is an array, so the copy shares
@@ -269,7 +277,7 @@ namespace SyroVik_ns
             }
 
             // As a background thread it does not keep the process alive. ISOStreamStop only sets
-            // Cancel and does not wait; only Dispose joins.
+            // Cancel and does not wait; Dispose and the next ISOStreamStart join.
             readISOStreamThread.IsBackground = true;
             readISOStreamThread.Priority = ThreadPriority.Highest;
             readISOStreamThread.Start();
@@ -386,7 +394,7 @@ namespace SyroVik_ns
         }
 
 
-        private void HexFileDownload()
+        private unsafe void HexFileDownload()
         {
             int i=0;
             string strLine = string.Empty;
@@ -427,30 +435,40 @@ namespace SyroVik_ns
             Pkt.Length = 1;
             m_au8HexDownload[0] = 0x01; //set au8HexBuf[0] with data lenght
 
-            if (usbCoreFuncs.ControlTransfer(
-                Pkt,
-                Marshal.UnsafeAddrOfPinnedArrayElement(m_au8HexDownload, 0),
-                1,
-                out iXferd,
-                IntPtr.Zero))
+            // Each transfer pins m_au8HexDownload with fixed while the board reads from it.
+            fixed (byte* pHexDownload = m_au8HexDownload)
             {
-                Trace.WriteLine("HexFileDownload(): 8051 placed in reset.");
-            }
-            else
-            {
-                Trace.WriteLine("HexFileDownload(): FAILED to place 8051 in reset.");
+                if (usbCoreFuncs.ControlTransfer(
+                    Pkt,
+                    (IntPtr)pHexDownload,
+                    1,
+                    out iXferd,
+                    IntPtr.Zero))
+                {
+                    Trace.WriteLine("HexFileDownload(): 8051 placed in reset.");
+                }
+                else
+                {
+                    Trace.WriteLine("HexFileDownload(): FAILED to place 8051 in reset.");
+                }
             }
 
             // Read hex file (intel format) m_au8HexDownload[16384]
             StreamReader file = new StreamReader(strM600HexPathFile);
-            while ((strLine = file.ReadLine()) != null)
+            try
             {
-                HexLineParse(strLine);
+                while ((strLine = file.ReadLine()) != null)
+                {
+                    HexLineParse(strLine);
+                }
+            }
+            finally
+            {
+                file.Close();
             }
 
-            file.Close();
-
             //Send m_au8HexDownload to device!
+            bool imageSent = true;
             u16Len = 2048;
             u16Addr = 0;
 
@@ -475,7 +493,10 @@ namespace SyroVik_ns
                 // Each chunk is one vendor 0xA0 control transfer whose Value is the target RAM
                 // address. With m_u16EndAddr = 5000 the chunks start at 0, 2048 and 4096 with
                 // lengths 2048, 2048 and 904.
-                usbCoreFuncs.ControlTransfer(Pkt, Marshal.UnsafeAddrOfPinnedArrayElement(m_au8HexDownload, u16Addr), u16Len, out iXferd, IntPtr.Zero);
+                fixed (byte* pHexDownload = m_au8HexDownload)
+                {
+                    imageSent &= usbCoreFuncs.ControlTransfer(Pkt, (IntPtr)(pHexDownload + u16Addr), u16Len, out iXferd, IntPtr.Zero);
+                }
                 u16Addr += u16MaxLen;
 
             }
@@ -489,19 +510,23 @@ namespace SyroVik_ns
             // it, so overwriting it here does not alter the loaded image.
             m_au8HexDownload[0] = 0x00; //set au8HexBuf[0] with data lenght
 
-            if (usbCoreFuncs.ControlTransfer(
-                Pkt,
-                Marshal.UnsafeAddrOfPinnedArrayElement(m_au8HexDownload, 0),
-                1,
-                out iXferd,
-                IntPtr.Zero))
+            // A failed chunk leaves the 8051 in reset rather than run a partial image.
+            fixed (byte* pHexDownload = m_au8HexDownload)
             {
-                m_hexFileLoaded = true;
-                Trace.WriteLine("HexFileDownload(): Released 8051 from reset.");
-            }
-            else
-            {
-                Trace.WriteLine("HexFileDownload(): FAILED to release 8051 from reset.");
+                if (imageSent && usbCoreFuncs.ControlTransfer(
+                    Pkt,
+                    (IntPtr)pHexDownload,
+                    1,
+                    out iXferd,
+                    IntPtr.Zero))
+                {
+                    m_hexFileLoaded = true;
+                    Trace.WriteLine("HexFileDownload(): Released 8051 from reset.");
+                }
+                else
+                {
+                    Trace.WriteLine("HexFileDownload(): FAILED to release 8051 from reset.");
+                }
             }
         }
 
