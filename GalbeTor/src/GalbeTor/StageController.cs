@@ -11,8 +11,7 @@ namespace GalbeTor
     public class StageController
     {
         /// <summary>
-        /// Every command goes to module address 1, either through this constant or through a
-        /// literal 0x01, so both have to change together.
+        /// Every command goes to module address 1.
         /// </summary>
         const byte DEFAULT_ADDRESS = 1;
 
@@ -328,7 +327,7 @@ namespace GalbeTor
             byte type = 0x00;
             int value = 0x0000;
             // Command 136 with type 0 is sent without the deck-lid check.
-            NonDeckCheckSendCmd(1, 136, address, type, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.FIRMWARE_VERSION, address, type, value, ref tmclReplyMessage);
             if (tmclReplyMessage != null)
             {
                 byte[] rawReply = tmclReplyMessage.GetRawMessageBytes();
@@ -426,7 +425,7 @@ namespace GalbeTor
 
             // The local named address goes into the type byte, and the local named type goes into
             // the motor byte.
-            NonDeckCheckSendCmd(0x01, 15, address, type, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.GIO, address, type, value, ref tmclReplyMessage);
 
             // With no reply the message stays null, which counts as not connected.
             if (null == tmclReplyMessage)
@@ -650,13 +649,13 @@ namespace GalbeTor
             byte address = 0x00;
             int value = 0x0000;
 
-            NonDeckCheckSendCmd(0x01, 9, 77, address, value, ref tmclReplyMessage);
-            NonDeckCheckSendCmd(0x01, 9, 79, address, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SGP, TMCL.GPAutoStartMode, address, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SGP, TMCL.GPEndPolaritySwitch, address, value, ref tmclReplyMessage);
 
 
             byte type = 0x00;
             value = 0x0001;
-            NonDeckCheckSendCmd(0x01, 14, type, address, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SIO, type, address, value, ref tmclReplyMessage);
 
             // Only the last reply survives. The earlier ones are overwritten in the same variable.
             System.Diagnostics.Trace.WriteLine(string.Format("--------- Enable ref. switch input pullups result = {0} --------------",  tmclReplyMessage.Status));
@@ -675,36 +674,36 @@ namespace GalbeTor
 
             // Parameters 12, 13 and 149 are zeroed before every search, the same as in the X, Y
             // and Z setup.
-            SendCmd(0x01, 5, 12, X_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRightLimitSwitchDisable, X_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 13, X_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APLeftLimitSwitchDisable, X_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 149, X_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APSoftStopFlag, X_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 6, X_MOTOR, X_INIT_Max_Current, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxCurrent, X_MOTOR, X_INIT_Max_Current, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 7, X_MOTOR, X_INIT_Standby_Current, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APStandbyCurrent, X_MOTOR, X_INIT_Standby_Current, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 140, X_MOTOR, X_INIT_Microstep_Resolution, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMicrostepResolution, X_MOTOR, X_INIT_Microstep_Resolution, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 153, X_MOTOR, X_INIT_Ramp_Divisor, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRampDivisor, X_MOTOR, X_INIT_Ramp_Divisor, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 154, X_MOTOR, X_INIT_Pulse_Divisor, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APPulseDivisor, X_MOTOR, X_INIT_Pulse_Divisor, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 4, X_MOTOR, X_PRE_INIT_Positioning_Speed, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, X_MOTOR, X_PRE_INIT_Positioning_Speed, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 5, X_MOTOR, X_INIT_Max_Acceleration, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, X_MOTOR, X_INIT_Max_Acceleration, ref tmclReplyMessage);
 
             // X is the only axis pre-searched in the right-stop-switch-only mode, and Z is
             // initialized in that mode too.
-            SendCmd(0x01, 5, 193, X_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRefSearchMode, X_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 194, X_MOTOR, X_PRE_INIT_Ref_Search_Speed, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRefSearchSpeed, X_MOTOR, X_PRE_INIT_Ref_Search_Speed, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 195, X_MOTOR, X_INIT_HomingAccel, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRefSwitchSpeed, X_MOTOR, X_INIT_HomingAccel, ref tmclReplyMessage);
 
             // Start the reference search.
-            SendCmd(0x01, 13, 0, 0x00, 0x0000, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.START_REFERENCE_SEARCH, X_MOTOR, 0x0000, ref tmclReplyMessage);
 
             return retVal;
 
@@ -719,25 +718,25 @@ namespace GalbeTor
 
             TmclReplyMessage tmclReplyMessage = null;
 
-            SendCmd(0x01, 5, 12, X_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRightLimitSwitchDisable, X_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 13, X_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APLeftLimitSwitchDisable, X_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 149, X_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APSoftStopFlag, X_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 6, X_MOTOR, X_INIT_Max_Current, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxCurrent, X_MOTOR, X_INIT_Max_Current, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 7, X_MOTOR, X_INIT_Standby_Current, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APStandbyCurrent, X_MOTOR, X_INIT_Standby_Current, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 140, X_MOTOR, X_INIT_Microstep_Resolution, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMicrostepResolution, X_MOTOR, X_INIT_Microstep_Resolution, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 153, X_MOTOR, X_INIT_Ramp_Divisor, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRampDivisor, X_MOTOR, X_INIT_Ramp_Divisor, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 154, X_MOTOR, X_INIT_Pulse_Divisor, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APPulseDivisor, X_MOTOR, X_INIT_Pulse_Divisor, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 4, X_MOTOR, X_INIT_Positioning_Speed, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, X_MOTOR, X_INIT_Positioning_Speed, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 5, X_MOTOR, X_INIT_Max_Acceleration, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, X_MOTOR, X_INIT_Max_Acceleration, ref tmclReplyMessage);
 
             // Blocks the caller for up to four 100 s waits.
             return this.homeAxisToLimitSwitch(X_MOTOR, X_INIT_HomingSpeed1, X_INIT_HomingSpeed2, X_INIT_HomingSpeed3, X_INIT_HomingSpeed4, X_INIT_Ref_Search_Speed);
@@ -750,7 +749,7 @@ namespace GalbeTor
         {
             TmclReplyMessage tmclReplyMessage = null;
 
-            NonDeckCheckSendCmd(0x01, 13, 1, X_MOTOR, 0x0000, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.STOP_REFERENCE_SEARCH, X_MOTOR, 0x0000, ref tmclReplyMessage);
         }
 
         /// <summary>
@@ -760,7 +759,7 @@ namespace GalbeTor
         {
             TmclReplyMessage tmclReplyMessage = null;
 
-            NonDeckCheckSendCmd(0x01, 13, 2, X_MOTOR, 0x0000, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.STATUS_REFERENCE_SEARCH, X_MOTOR, 0x0000, ref tmclReplyMessage);
 
             if (0x00 != tmclReplyMessage.Value)
             {
@@ -779,25 +778,25 @@ namespace GalbeTor
             // Reapplies the switch polarities before Y is configured.
             nonInvertedSwitchPolarities();
 
-            SendCmd(0x01, 5, 12, Y_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRightLimitSwitchDisable, Y_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 13, Y_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APLeftLimitSwitchDisable, Y_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 149, Y_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APSoftStopFlag, Y_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 6, Y_MOTOR, Y_INIT_Max_Current, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxCurrent, Y_MOTOR, Y_INIT_Max_Current, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 7, Y_MOTOR, Y_INIT_Standby_Current, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APStandbyCurrent, Y_MOTOR, Y_INIT_Standby_Current, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 140, Y_MOTOR, Y_INIT_Microstep_Resolution, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMicrostepResolution, Y_MOTOR, Y_INIT_Microstep_Resolution, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 153, Y_MOTOR, Y_INIT_Ramp_Divisor, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRampDivisor, Y_MOTOR, Y_INIT_Ramp_Divisor, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 154, Y_MOTOR, Y_INIT_Pulse_Divisor, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APPulseDivisor, Y_MOTOR, Y_INIT_Pulse_Divisor, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 4, Y_MOTOR, Y_INIT_Positioning_Speed, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, Y_MOTOR, Y_INIT_Positioning_Speed, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 5, Y_MOTOR, Y_INIT_Max_Acceleration, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, Y_MOTOR, Y_INIT_Max_Acceleration, ref tmclReplyMessage);
 
             return this.homeAxisToLimitSwitch(Y_MOTOR, Y_INIT_HomingSpeed1, Y_INIT_HomingSpeed2, Y_INIT_HomingSpeed3, Y_INIT_HomingSpeed4, Y_INIT_Ref_Search_Speed);
         }
@@ -820,7 +819,7 @@ namespace GalbeTor
             if (false == atLimitSwitch(motorId))
             {
                 System.Diagnostics.Trace.WriteLine("Not at limit switch.");
-                SendCmd(0x01, 1, movementStop, motorId, homingVelocity1, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.ROR, movementStop, motorId, homingVelocity1, ref tmclReplyMessage);
                 loopCount = 0;
                 while(!atLimitSwitch(motorId) && (MAX_MOVES_THRESHOLD > loopCount))
                 {
@@ -843,13 +842,13 @@ namespace GalbeTor
 
             // -10000 microsteps is -1.5625 mm on X or Y.
             int changePositionSteps = -10000;
-            SendCmd(0x01, 4, 1, motorId, changePositionSteps, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.MVP, TMCL.REL, motorId, changePositionSteps, ref tmclReplyMessage);
 
             do
             {
                 // Polls until the controller reports the target reached, which is a nonzero value.
                 // The loop always runs at least once.
-                SendCmd(0x01, 6, 8, motorId, referenceSearchSpeed, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.APTargetPosReached, motorId, referenceSearchSpeed, ref tmclReplyMessage);
                 Thread.Sleep(500);
                 loopCount++;
             } while ((0x00 == tmclReplyMessage.Value) && (MAX_MOVES_THRESHOLD > loopCount));
@@ -865,7 +864,7 @@ namespace GalbeTor
 
             // The second approach uses the slower homingVelocity2 (100 against 1000), so the
             // switch is hit at low speed.
-            SendCmd(0x01, 1, movementStop, motorId, homingVelocity2, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.ROR, movementStop, motorId, homingVelocity2, ref tmclReplyMessage);
             loopCount = 0;
             while (!atLimitSwitch(motorId) && (MAX_MOVES_THRESHOLD > loopCount))
             {
@@ -884,27 +883,27 @@ namespace GalbeTor
             // current values.
             if (X_MOTOR == motorId)
             {
-                SendCmd(0x01, 5, 4, X_MOTOR, Y_INIT_Positioning_Speed, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, X_MOTOR, Y_INIT_Positioning_Speed, ref tmclReplyMessage);
 
-                SendCmd(0x01, 5, 5, X_MOTOR, X_INIT_HomingAccel, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, X_MOTOR, X_INIT_HomingAccel, ref tmclReplyMessage);
             }
             else if (Y_MOTOR == motorId)
             {
-                SendCmd(0x01, 5, 4, Y_MOTOR, Y_INIT_Positioning_Speed, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, Y_MOTOR, Y_INIT_Positioning_Speed, ref tmclReplyMessage);
 
-                SendCmd(0x01, 5, 5, Y_MOTOR, Y_INIT_HomingAccel, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, Y_MOTOR, Y_INIT_HomingAccel, ref tmclReplyMessage);
             }
 
             // Mode 5 replaces the right-switch-only mode used by the X pre-search and the Z
             // search.
             int refSearchMode = 5;
-            SendCmd(0x01, 5, 193, motorId, refSearchMode, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRefSearchMode, motorId, refSearchMode, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 194, motorId, homingVelocity3, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRefSearchSpeed, motorId, homingVelocity3, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 195, motorId, homingVelocity4, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRefSwitchSpeed, motorId, homingVelocity4, ref tmclReplyMessage);
 
-            SendCmd(0x01, 13, movementStop, motorId, 0x0000, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, movementStop, motorId, 0x0000, ref tmclReplyMessage);
 
             System.Diagnostics.Trace.WriteLine("Starting reference search ...");
 
@@ -914,7 +913,7 @@ namespace GalbeTor
                 System.Diagnostics.Trace.WriteLine("* * * * * * * ** * * * * * ** * * ** **");
 
                 // Stops polling when the status reads 0, meaning the search has ended.
-                SendCmd(0x01, 13, 2, motorId, 1, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.STATUS_REFERENCE_SEARCH, motorId, 1, ref tmclReplyMessage);
                 Thread.Sleep(500);
 
                 System.Diagnostics.Trace.WriteLine(string.Format("STATUS_REFERENCE_SEARCH value = {0}.", tmclReplyMessage.Value));
@@ -933,29 +932,29 @@ namespace GalbeTor
             // moves.
             if (X_MOTOR == motorId)
             {
-                SendCmd(0x01, 5, 4, X_MOTOR, X_INIT_Positioning_Speed, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, X_MOTOR, X_INIT_Positioning_Speed, ref tmclReplyMessage);
 
-                SendCmd(0x01, 5, 5, X_MOTOR, X_INIT_Max_Acceleration, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, X_MOTOR, X_INIT_Max_Acceleration, ref tmclReplyMessage);
             }
             else if (Y_MOTOR == motorId)
             {
-                SendCmd(0x01, 5, 4, Y_MOTOR, Y_INIT_Positioning_Speed, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, Y_MOTOR, Y_INIT_Positioning_Speed, ref tmclReplyMessage);
 
-                SendCmd(0x01, 5, 5, Y_MOTOR, Y_INIT_Max_Acceleration, ref tmclReplyMessage);
+                SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, Y_MOTOR, Y_INIT_Max_Acceleration, ref tmclReplyMessage);
             }
 
-            SendCmd(0x01, 6, 1, motorId, 0x0001, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.APActualPosition, motorId, 0x0001, ref tmclReplyMessage);
 
             System.Diagnostics.Trace.WriteLine(string.Format("motor {0} pos = {1} (setting zero...)", motorId,   tmclReplyMessage.Value.ToString()));
 
             // Sets the actual position to 0 at the found reference. All absolute and
             // microplate-relative positions for this axis are counted from here. The reads before
             // and after only feed the trace.
-            SendCmd(0x01, 5, 1, motorId, 0x0000, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APActualPosition, motorId, 0x0000, ref tmclReplyMessage);
 
             System.Diagnostics.Trace.WriteLine(string.Format("result = {0}", tmclReplyMessage.Status));
 
-            SendCmd(0x01, 6, 1, motorId, 0x0001, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.APActualPosition, motorId, 0x0001, ref tmclReplyMessage);
             System.Diagnostics.Trace.WriteLine(string.Format("motor {0} pos = {1}", motorId, tmclReplyMessage.Value.ToString()));
 
             System.Diagnostics.Trace.WriteLine("Completed reference search.");
@@ -969,7 +968,7 @@ namespace GalbeTor
         public bool atLimitSwitch(byte motorId)
         {
             TmclReplyMessage tmclReplyMessage = null;
-            NonDeckCheckSendCmd(0x01, 6, 10, motorId, 0x0000, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.APRightLimitSwitchStatus, motorId, 0x0000, ref tmclReplyMessage);
             System.Diagnostics.Trace.WriteLine(string.Format("Result of 'APRightLimitSwitchStatus' for MOTOR: #{0}, {1}.", motorId, tmclReplyMessage.ToString()));
             byte[] rawMessageBytes = tmclReplyMessage.GetRawMessageBytes();
             foreach (byte val in rawMessageBytes)
@@ -996,7 +995,7 @@ namespace GalbeTor
         {
             TmclReplyMessage tmclReplyMessage = null;
             
-            NonDeckCheckSendCmd(0x01, 13, 1, Y_MOTOR, 0x0000, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.STOP_REFERENCE_SEARCH, Y_MOTOR, 0x0000, ref tmclReplyMessage);
         }
 
         /// <summary>
@@ -1006,7 +1005,7 @@ namespace GalbeTor
         {
             TmclReplyMessage tmclReplyMessage = null;
 
-            SendCmd(0x01, 13, 2, Y_MOTOR, 0x0000, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.STATUS_REFERENCE_SEARCH, Y_MOTOR, 0x0000, ref tmclReplyMessage);
 
             if (0x00 != tmclReplyMessage.Value)
             {
@@ -1029,31 +1028,31 @@ namespace GalbeTor
 
             this.nonInvertedSwitchPolarities();
 
-            SendCmd(0x01, 5, 12, Z_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRightLimitSwitchDisable, Z_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 13, Z_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APLeftLimitSwitchDisable, Z_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 149, Z_MOTOR, 0x00, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APSoftStopFlag, Z_MOTOR, 0x00, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 6, Z_MOTOR, Z_INIT_Max_Current, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxCurrent, Z_MOTOR, Z_INIT_Max_Current, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 7, Z_MOTOR, Z_INIT_Standby_Current, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APStandbyCurrent, Z_MOTOR, Z_INIT_Standby_Current, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 140, Z_MOTOR, Z_INIT_Microstep_Resolution, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMicrostepResolution, Z_MOTOR, Z_INIT_Microstep_Resolution, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 153, Z_MOTOR, Z_INIT_Ramp_Divisor, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRampDivisor, Z_MOTOR, Z_INIT_Ramp_Divisor, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 154, Z_MOTOR, Z_INIT_Pulse_Divisor, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APPulseDivisor, Z_MOTOR, Z_INIT_Pulse_Divisor, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 4, Z_MOTOR, Z_INIT_Positioning_Speed, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, Z_MOTOR, Z_INIT_Positioning_Speed, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 5, Z_MOTOR, Z_INIT_Max_Acceleration, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, Z_MOTOR, Z_INIT_Max_Acceleration, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 193, Z_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRefSearchMode, Z_MOTOR, Ref_Search_Right_Stop_Switch_Only, ref tmclReplyMessage);
 
-            SendCmd(0x01, 5, 194, Z_MOTOR, Z_INIT_Ref_Search_Speed, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APRefSearchSpeed, Z_MOTOR, Z_INIT_Ref_Search_Speed, ref tmclReplyMessage);
 
-            SendCmd(0x01, 13, 0, Z_MOTOR, 0x0000, ref tmclReplyMessage);
+            SendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.START_REFERENCE_SEARCH, Z_MOTOR, 0x0000, ref tmclReplyMessage);
 
             return retVal;
         }
@@ -1062,14 +1061,14 @@ namespace GalbeTor
         {
             TmclReplyMessage tmclReplyMessage = null;
 
-            NonDeckCheckSendCmd(0x01, 13, 1, Z_MOTOR, 0x0000, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.STOP_REFERENCE_SEARCH, Z_MOTOR, 0x0000, ref tmclReplyMessage);
         }
 
         public bool zAxisReferenceSearchMoving()
         {
             TmclReplyMessage tmclReplyMessage = null;
 
-            NonDeckCheckSendCmd(0x01, 13, 2, Z_MOTOR, 0x0000, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.RFS, TMCL.STATUS_REFERENCE_SEARCH, Z_MOTOR, 0x0000, ref tmclReplyMessage);
 
             if (0x00 != tmclReplyMessage.Value)
             {
@@ -1089,7 +1088,7 @@ namespace GalbeTor
             byte IO_PORT_THREE = 2;
             int value = turnOn ? 1 : 0;
             TmclReplyMessage replyMessage = null;
-            NonDeckCheckSendCmd(DEFAULT_ADDRESS, 14, DIRECT_OUTPUT, IO_PORT_THREE, value, ref replyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SIO, DIRECT_OUTPUT, IO_PORT_THREE, value, ref replyMessage);
         }
 
         /// <summary>
@@ -1098,25 +1097,25 @@ namespace GalbeTor
         public bool SetYAxisMaximumSpeed(int speed)
         {
             TmclReplyMessage tmclReplyMessage = null;
-            return NonDeckCheckSendCmd(0x01, 5, 4, Y_MOTOR, speed, ref tmclReplyMessage);
+            return NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, Y_MOTOR, speed, ref tmclReplyMessage);
         }
 
         public bool SetYAxisMaximumAcceleration(int acceleration)
         {
             TmclReplyMessage tmclReplyMessage = null;
-            return NonDeckCheckSendCmd(0x01, 5, 5, Y_MOTOR, acceleration, ref tmclReplyMessage);
+            return NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, Y_MOTOR, acceleration, ref tmclReplyMessage);
         }
 
         public bool SetXAxisMaximumSpeed(int speed)
         {
             TmclReplyMessage tmclReplyMessage = null;
-            return NonDeckCheckSendCmd(0x01, 5, 4, X_MOTOR, speed, ref tmclReplyMessage);
+            return NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxPositioningSpeed, X_MOTOR, speed, ref tmclReplyMessage);
         }
 
         public bool SetXAxisMaximumAcceleration(int acceleration)
         {
             TmclReplyMessage tmclReplyMessage = null;
-            return NonDeckCheckSendCmd(0x01, 5, 5, X_MOTOR, acceleration, ref tmclReplyMessage);
+            return NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SAP, TMCL.APMaxAcceleration, X_MOTOR, acceleration, ref tmclReplyMessage);
         }
 
         /// <summary>
@@ -1244,16 +1243,13 @@ namespace GalbeTor
             return retVal;
         }
 
-        /// <summary>
-        /// The literal motor byte 0x01 is Y_MOTOR.
-        /// </summary>
         public bool GetAbsoluteYPositionMicroSteps(ref int yAbsolutePositionMicroSteps)
         {
             bool retVal = false;
             TmclReplyMessage tmclReplyMessage = null;
             const int ABSOLUTE_POSITION = 0x00000000;
 
-            if (true == NonDeckCheckSendCmd(0x01, 6, 1, 0x01, ABSOLUTE_POSITION, ref tmclReplyMessage))
+            if (true == NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.APActualPosition, Y_MOTOR, ABSOLUTE_POSITION, ref tmclReplyMessage))
             {
                 retVal = true;
                 yAbsolutePositionMicroSteps = tmclReplyMessage.Value;
@@ -1268,7 +1264,7 @@ namespace GalbeTor
             TmclReplyMessage tmclReplyMessage = null;
             const int ABSOLUTE_POSITION = 0x00000000;
 
-            if (true == NonDeckCheckSendCmd(0x01, 6, 1, 0x00, ABSOLUTE_POSITION, ref tmclReplyMessage))
+            if (true == NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.APActualPosition, X_MOTOR, ABSOLUTE_POSITION, ref tmclReplyMessage))
             {
                 retVal = true;
                 xAbsolutePositionMicroSteps = tmclReplyMessage.Value;
@@ -1287,7 +1283,7 @@ namespace GalbeTor
             TmclReplyMessage tmclReplyMessage = null;
             const int ABSOLUTE_POSITION = 0x00000000;
 
-            if (true == NonDeckCheckSendCmd(0x01, 6, 1, 0x02, ABSOLUTE_POSITION, ref tmclReplyMessage))
+            if (true == NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.GAP, TMCL.APActualPosition, Z_MOTOR, ABSOLUTE_POSITION, ref tmclReplyMessage))
             {
                 retVal = true;
                 zAbsolutePositionMicroSteps = tmclReplyMessage.Value;
@@ -1353,7 +1349,7 @@ namespace GalbeTor
         public bool StopXMotor()
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = 3;
+            byte command = TMCL.Commands.MST;
             byte type = 0x00;
             byte motor = X_MOTOR;
             int value = 0x00000000;
@@ -1366,7 +1362,7 @@ namespace GalbeTor
         public bool StopYMotor()
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = 3;
+            byte command = TMCL.Commands.MST;
             byte type = 0x00;
             byte motor = Y_MOTOR;
             int value = 0x00000000;
@@ -1379,7 +1375,7 @@ namespace GalbeTor
         public bool StopZMotor()
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = 3;
+            byte command = TMCL.Commands.MST;
             byte type = 0x00;
             byte motor = Z_MOTOR;
             int value = 0x00000000;
@@ -1525,8 +1521,8 @@ namespace GalbeTor
             this.m_xMostRecentCommandedPositionMicroSteps = microSteps;
 
             byte address = DEFAULT_ADDRESS;
-            byte command = 4;
-            byte type = 0;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.ABS;
             byte motor = X_MOTOR;
             TmclReplyMessage tmclReplyMessage = null;
 
@@ -1538,8 +1534,8 @@ namespace GalbeTor
             this.m_yMostRecentCommandedPositionMicroSteps = microSteps;
 
             byte address = DEFAULT_ADDRESS;
-            byte command = 4;
-            byte type = 0;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.ABS;
             byte motor = Y_MOTOR;
             TmclReplyMessage tmclReplyMessage = null;
 
@@ -1556,8 +1552,8 @@ namespace GalbeTor
             microSteps *= -1;
 
             byte address = DEFAULT_ADDRESS;
-            byte command = 4;
-            byte type = 0;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.ABS;
             byte motor = Z_MOTOR;
             TmclReplyMessage tmclReplyMessage = null;
 
@@ -1570,8 +1566,8 @@ namespace GalbeTor
         public bool MoveXStageToRelativePositionMicroSteps(int microSteps)
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = 4;
-            byte type = 1;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.REL;
             byte motor = X_MOTOR;
             TmclReplyMessage tmclReplyMessage = null;
 
@@ -1581,8 +1577,8 @@ namespace GalbeTor
         public bool MoveYStageToRelativePositionMicroSteps(int microSteps)
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = 4;
-            byte type = 1;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.REL;
             byte motor = Y_MOTOR;
             TmclReplyMessage tmclReplyMessage = null;
 
@@ -1595,8 +1591,8 @@ namespace GalbeTor
         public bool MoveZStageToRelativePositionMicroSteps(int microSteps)
         {
             byte address = DEFAULT_ADDRESS;
-            byte command = 4;
-            byte type = 1;
+            byte command = TMCL.Commands.MVP;
+            byte type = TMCL.REL;
             byte motor = Z_MOTOR;
             TmclReplyMessage tmclReplyMessage = null;
 
@@ -1642,8 +1638,8 @@ namespace GalbeTor
                 throw new System.ArgumentException(string.Format("Unrecognized motor ID: {0}, must be {1} or {2}.", motor, X_MOTOR, Y_MOTOR), "motor");
             }
 
-            byte command = 6;
-            byte type = 3;
+            byte command = TMCL.Commands.GAP;
+            byte type = TMCL.APActualVelocity;
             byte address = DEFAULT_ADDRESS;
             int value = 0x00000000;
             
@@ -1677,7 +1673,7 @@ namespace GalbeTor
 
             bool retVal = false;
             byte address = DEFAULT_ADDRESS;
-            byte command = 15;
+            byte command = TMCL.Commands.GIO;
             TmclReplyMessage tmclReplyMessage = null;
             byte type = 5;
             byte motor = 0;
@@ -1713,15 +1709,15 @@ namespace GalbeTor
                 byte deckMotor = 0;
 
                 // Uses the same input read as isDeckLidOpen, sent without a lid check of its own.
-                if (NonDeckCheckSendCmd(address, 15, deckType, deckMotor, value, ref deckReplyMessage))
+                if (NonDeckCheckSendCmd(address, TMCL.Commands.GIO, deckType, deckMotor, value, ref deckReplyMessage))
                 {
                     if (1 == deckReplyMessage.Value)
                     {
                         // The stops go through NonDeckCheckSendCmd so they do not re-enter this
                         // check. They overwrite the caller's reply variable.
-                        NonDeckCheckSendCmd(DEFAULT_ADDRESS, 3, 0, X_MOTOR, 0, ref tmclReplyMessage);
-                        NonDeckCheckSendCmd(DEFAULT_ADDRESS, 3, 0, Y_MOTOR, 0, ref tmclReplyMessage);
-                        NonDeckCheckSendCmd(DEFAULT_ADDRESS, 3, 0, Z_MOTOR, 0, ref tmclReplyMessage);
+                        NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.MST, 0, X_MOTOR, 0, ref tmclReplyMessage);
+                        NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.MST, 0, Y_MOTOR, 0, ref tmclReplyMessage);
+                        NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.MST, 0, Z_MOTOR, 0, ref tmclReplyMessage);
 
                         System.Diagnostics.Trace.WriteLine("The deck is open!  Command to the Trinamic board are not permitted.");
                         // The initialization thread catches this SystemException and moves to
@@ -1756,23 +1752,23 @@ namespace GalbeTor
             }
 
             string commandStr = TMCL.Commands.GetCommandDescription(command);
-            byte[] cmd = new byte[9];
-            cmd[0] = address;
-            cmd[1] = command;
-            cmd[2] = type;
-            cmd[3] = motor;
+            byte[] cmd = new byte[TMCL.BYTES_PER_SEND_MESSAGE];
+            cmd[TMCL.CMD_MODULE_ADDR_IDX] = address;
+            cmd[TMCL.CMD_COMMAND_NUMBER_IDX] = command;
+            cmd[TMCL.CMD_TYPE_NUMBER_IDX] = type;
+            cmd[TMCL.CMD_MOTOR_OR_BANK_NUMBER_IDX] = motor;
             // Big-endian. Example: -10000 is 0xFFFFD8F0, sent as FF FF D8 F0.
-            cmd[4] = (byte)(value >> 24);
-            cmd[5] = (byte)(value >> 16);
-            cmd[6] = (byte)(value >> 8);
-            cmd[7] = (byte)((value >> 0) & 0xff);
-            cmd[8] = 0;
+            cmd[TMCL.CMD_VALUE_IDX] = (byte)(value >> 24);
+            cmd[TMCL.CMD_VALUE_IDX + 1] = (byte)(value >> 16);
+            cmd[TMCL.CMD_VALUE_IDX + 2] = (byte)(value >> 8);
+            cmd[TMCL.CMD_VALUE_IDX + 3] = (byte)((value >> 0) & 0xff);
+            cmd[TMCL.CMD_CHECKSUM_IDX] = 0;
             // A byte sum that wraps at 256. Example: 01 04 01 00 FF FF D8 F0 sums to 972, and 972
             // mod 256 = 0xCC.
-            for (int i = 0; i < 8; i++)
-                cmd[8] += cmd[i];
+            for (int i = 0; i < TMCL.CMD_CHECKSUM_IDX; i++)
+                cmd[TMCL.CMD_CHECKSUM_IDX] += cmd[i];
             string traceStr = "";
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < TMCL.BYTES_PER_SEND_MESSAGE; i++)
             {
                 traceStr += string.Format("[{0:X02}] ", cmd[i]);
             }
@@ -1785,7 +1781,7 @@ namespace GalbeTor
                     string sendErrMsg = "";
                     bool retVal = true;
 
-                    byte[] reply = m_trinamicComPort.Send(cmd, 9, out sendErrMsg); //Send 9-bytes, expect up to 9-bytes reply.
+                    byte[] reply = m_trinamicComPort.Send(cmd, TMCL.BYTES_PER_REPLY_MESSAGE, out sendErrMsg); //Send 9-bytes, expect up to 9-bytes reply.
 
                     if (null == reply)
                     {

@@ -57,7 +57,7 @@ namespace GalbeTor
 			if (messageBytes == null) { return; }
 			if (TMCL.BYTES_PER_REPLY_MESSAGE != messageBytes.Length)
 			{
-				throw new ArgumentException(string.Format("Incorrect number of bytes for the array, {0} is correct.", TMCL.BYTES_PER_SEND_MESSAGE), "messageBytes");
+				throw new ArgumentException(string.Format("Incorrect number of bytes for the array, {0} is correct.", TMCL.BYTES_PER_REPLY_MESSAGE), "messageBytes");
 			}
 
 			// Parse the byte array into the useful values. 
@@ -82,7 +82,7 @@ namespace GalbeTor
 			m_checksumResult = false;
 			// Byte sum of bytes 0 to 7, wrapping at 256: 02 01 64 06 00 00 01 2C sums to 154, so
 			// byte 8 must be 0x9A.
-			for (int i = 0; i < TMCL.BYTES_PER_SEND_MESSAGE - 1; i++)
+			for (int i = 0; i < TMCL.BYTES_PER_REPLY_MESSAGE - 1; i++)
 			{
 				csCalc += messageBytes[i];
 			}

@@ -131,11 +131,11 @@ namespace GalbeTor
                             // Found the one we're looking for.  Check if it is truly connected to our device ...
                             byte motorNum = 0;
                             int numSteps = 0; // Not used, set to zero
-                            const int len = 9;
+                            const int len = TMCL.BYTES_PER_REPLY_MESSAGE;
                             // Bytes 4 to 7 carry the 32-bit data value, most significant byte
                             // first.
                             byte[] cmdArray = {
-                                        1, 136, // <id>, SYSTEM_FW_VERSION
+                                        1, TMCL.Commands.FIRMWARE_VERSION, // <id>, SYSTEM_FW_VERSION
                                         motorNum, 0,
                                         (byte) (numSteps >> 24), (byte) (numSteps >> 16), (byte) (numSteps >> 8), (byte) (numSteps), // data
                                         0 }; // checksum
@@ -204,7 +204,7 @@ namespace GalbeTor
             {
                 m_logger.WriteLine("Tx", command);
 
-                const int EchoSize = 9;
+                const int EchoSize = TMCL.BYTES_PER_REPLY_MESSAGE;
                 const int ReadTimeoutMs = 500;
                 // Every reply is read as exactly 9 bytes, whatever the command, within 500 ms.
                 if (m_serialPort.BlockUntilBytesReceived(EchoSize, ReadTimeoutMs))
@@ -215,7 +215,7 @@ namespace GalbeTor
                         // Byte 1 is the instruction, and 136 is the firmware-version query. Its
                         // reply holds text, so the logger layout is switched for this one frame
                         // and then restored.
-                        if (136 == command[1]) // Special case for the magic number
+                        if (TMCL.Commands.FIRMWARE_VERSION == command[TMCL.CMD_COMMAND_NUMBER_IDX])
                         {
                             SetLoggerByteFieldsChar();
                             m_logger.WriteLine("Rx", rxBuffer);
