@@ -31,7 +31,7 @@ namespace SyroVik_ns
             this.I2C_7bitAddress = IMAGE_SENSOR_I2C_ADDR;
             i2C_Control = new I2C_Control(m_usbk);
 
-            MT9P031_Control_init3();
+            MT9P031_Control_Init();
         }
 
         public I2C_Control i2C_Control
@@ -75,13 +75,11 @@ namespace SyroVik_ns
         {
             int xfer = 0;
             WINUSB_SETUP_PACKET setupPacket;
-            setupPacket.RequestType = 0xc0;             // Device-to-host; vendor request
-            setupPacket.Request = 0xb4;                 // The firmware "I2C-READ" vendor command
+            setupPacket.RequestType = I2C_Control.REQ_VENDOR | I2C_Control.REQ_DEVICE_TO_HOST;
+            setupPacket.Request = I2C_Control.VR_I2C_MT9P031_READb4;
             setupPacket.Value = firstRegisterAddress;   // Write "first-register address" here.
             setupPacket.Index = this.I2C_7bitAddress;   // The device's 7-bit I2C bus address
             setupPacket.Length = readLengthBytes;       // Size in bytes of the Data Stage
-
-            byte lengthToRead = readLengthBytes;
 
             // fixed pins readDataBytes while the device writes into it.
             fixed (byte* pReadDataBytes = readDataBytes)
@@ -89,7 +87,7 @@ namespace SyroVik_ns
                 if (m_usbk.ControlTransfer(setupPacket,
                     //Host accepts FROM device:
                     (IntPtr)pReadDataBytes,
-                    lengthToRead,
+                    readLengthBytes,
                     out xfer,
                     /*overlapped*/ IntPtr.Zero))
                 {
@@ -141,20 +139,20 @@ namespace SyroVik_ns
         public bool EnterSoftStandby()
         {
             //bits 0:1 in Reg 0x0B toggled 10 followed by 11
-            if (!WriteWord16(11, 2)) // = 0000000000000010
+            if (!WriteWord16(MT9P031_Const.Restart_reg11, 2)) // = 0000000000000010
                 return false;
-            if (!WriteWord16(11, 3)) // = 0000000000000011
+            if (!WriteWord16(MT9P031_Const.Restart_reg11, 3)) // = 0000000000000011
                 return false;
 
             // Enter and exit differ only in the order of these two register 7 writes. Standby
             // leaves bit 1 clear (0x1F80), and exit leaves it set (0x1F82).
-            if (!WriteWord16(7, 8066)) // = 0x1F82
+            if (!WriteWord16(MT9P031_Const.OutputControl_reg7, 8066)) // = 0x1F82
                 return false;
 
-            if (!WriteWord16(7, 8064)) // = 0x1F80
+            if (!WriteWord16(MT9P031_Const.OutputControl_reg7, 8064)) // = 0x1F80
                 return false;
 
-            if (!WriteWord16(11, 1))
+            if (!WriteWord16(MT9P031_Const.Restart_reg11, 1))
                 return false;
 
             return true;
@@ -166,17 +164,17 @@ namespace SyroVik_ns
         /// </summary>
         public bool ExitSoftStandby()
         {
-            if (!WriteWord16(11, 2))
+            if (!WriteWord16(MT9P031_Const.Restart_reg11, 2))
                 return false;
-            if (!WriteWord16(11, 3))
-                return false;
-
-            if (!WriteWord16(7, 8064))
-                return false;
-            if (!WriteWord16(7, 8066))
+            if (!WriteWord16(MT9P031_Const.Restart_reg11, 3))
                 return false;
 
-            if (!WriteWord16(11, 1))
+            if (!WriteWord16(MT9P031_Const.OutputControl_reg7, 8064))
+                return false;
+            if (!WriteWord16(MT9P031_Const.OutputControl_reg7, 8066))
+                return false;
+
+            if (!WriteWord16(MT9P031_Const.Restart_reg11, 1))
                 return false;
 
             return true;
@@ -198,18 +196,18 @@ namespace SyroVik_ns
             UInt16 valueInRegister = default(UInt16);
 
             // Grab the current 16-bit value in the pixel clock control register:
-            if (!ReadWord16(0x0A, ref valueInRegister))
+            if (!ReadWord16(MT9P031_Const.PixelClockControl_reg10, ref valueInRegister))
             {
                 return false;
             }
 
             // Clear the low 7-bits that represent the divider:
-            valueInRegister &= (UInt16)0xFF80;
+            valueInRegister &= 0xFF80;
 
             // Make sure only low 7-bits are used, and set the register's bits:
-            valueInRegister += (UInt16)(DividePixelClock_val & 0x7F);
+            valueInRegister += (UInt16)(DividePixelClock_val & MT9P031_Const.PixelClockControl.DividePixelClock_bm0to6);
 
-            return WriteWord16(0x0A, valueInRegister);
+            return WriteWord16(MT9P031_Const.PixelClockControl_reg10, valueInRegister);
         }
 
         /// <summary>
@@ -219,17 +217,17 @@ namespace SyroVik_ns
         /// </summary>
         public bool SetPLLParameters(MT9P031_Types.PLL_Parameters PLL_Parameters)
         {
-            UInt16 hi17hex08of16ushorts, lo18hex12of16ushorts;
+            UInt16 pllConfig1Value, pllConfig2Value;
 
             // m goes in the high byte and n in the low byte, so m = 16, n = 1 gives 0x1001. An n
             // above 255 would add into the m bits.
-            hi17hex08of16ushorts = (UInt16)((PLL_Parameters.PLL_m_Factor << 8) +
+            pllConfig1Value = (UInt16)((PLL_Parameters.PLL_m_Factor << MT9P031_Const.PLLConfig1.PLL_m_Factor_os8) +
                                                          PLL_Parameters.PLL_n_Divider);
 
-            lo18hex12of16ushorts = PLL_Parameters.PLL_p1_Divider;
+            pllConfig2Value = PLL_Parameters.PLL_p1_Divider;
 
             // PLL control: bypass
-            if (!WriteWord16(0x10, 0x51))
+            if (!WriteWord16(MT9P031_Const.PLLControl_reg16, 0x51))
             {
                 return false;
             }
@@ -238,13 +236,13 @@ namespace SyroVik_ns
                 return false;
 
             // PLL config 1: m factor and n divider
-            if (!WriteWord16(0x11, hi17hex08of16ushorts))
+            if (!WriteWord16(MT9P031_Const.PLLConfig1_reg17, pllConfig1Value))
             {
                 return false;
             }
 
             // PLL config 2: p1 divider
-            if (!WriteWord16(0x12, lo18hex12of16ushorts))
+            if (!WriteWord16(MT9P031_Const.PLLConfig2_reg18, pllConfig2Value))
             {
                 return false;
             }
@@ -257,7 +255,7 @@ namespace SyroVik_ns
                 return false;
 
             // PLL control: bypass
-            if (!WriteWord16(0x10, 0x51))
+            if (!WriteWord16(MT9P031_Const.PLLControl_reg16, 0x51))
             {
                 return false;
             }
@@ -265,7 +263,7 @@ namespace SyroVik_ns
             Thread.Sleep(10);
 
             // PLL control: use PLL
-            if (!WriteWord16(0x10, 0x53))
+            if (!WriteWord16(MT9P031_Const.PLLControl_reg16, 0x53))
             {
                 return false;
             }
@@ -295,7 +293,7 @@ namespace SyroVik_ns
         }
 
         //Default window construction
-        private void MT9P031_Control_init3()
+        private void MT9P031_Control_Init()
         {
             //Construct the window size struct
             m_imageWindow = new MT9P031_Const.WindowSize();
@@ -314,15 +312,15 @@ namespace SyroVik_ns
         /// </summary>
         public bool SetWindowSize(MT9P031_Const.WindowSizeElement windowSizeElement)
         {
-            int maxMapRows = 1944;         // Y
-            int maxMapColumns = 2592;   // X
+            int maxMapRows = MT9P031_Const.ActiveArrayHeight;         // Y
+            int maxMapColumns = MT9P031_Const.ActiveArrayWidth;   // X
 
             int rightOffsetEven = (int)Math.Ceiling((decimal)((maxMapColumns - windowSizeElement.width) / 2));
-            rightOffsetEven += 16;
+            rightOffsetEven += MT9P031_Const.ColumnActivePixelStartOffset;
             MakeEven(ref rightOffsetEven);
 
             int topOffsetEven = (int)Math.Ceiling((decimal)((maxMapRows - windowSizeElement.height) / 2));
-            topOffsetEven += 54;
+            topOffsetEven += MT9P031_Const.RowActivePixelStartOffset;
             MakeEven(ref topOffsetEven);
 
             // The size register gets the smallest odd value not below the width, so 640 and 641
@@ -336,13 +334,13 @@ namespace SyroVik_ns
             Trace.WriteLine(string.Format("Request from Aptina: columnSize = {0}, rowSize = {1}, columnStart = {2}, rowStart = {3}.", columnSizeOdd, rowSizeOdd, rightOffsetEven, topOffsetEven));
 
             // Column size, row size, column start, row start
-            bool rslt = WriteWord16(0x04, (UInt16)columnSizeOdd);
+            bool rslt = WriteWord16(MT9P031_Const.ColumnSize_reg4, (UInt16)columnSizeOdd);
             if (rslt)
-                rslt = WriteWord16(0x03, (UInt16)rowSizeOdd);
+                rslt = WriteWord16(MT9P031_Const.RowSize_reg3, (UInt16)rowSizeOdd);
             if (rslt)
-                rslt = WriteWord16(0x02, (UInt16)rightOffsetEven);
+                rslt = WriteWord16(MT9P031_Const.ColumnStart_reg2, (UInt16)rightOffsetEven);
             if (rslt)
-                rslt = WriteWord16(0x01, (UInt16)topOffsetEven);
+                rslt = WriteWord16(MT9P031_Const.RowStart_reg1, (UInt16)topOffsetEven);
 
             // Stores the requested size, not the adjusted register values, and only when every
             // write succeeded.
@@ -388,16 +386,16 @@ namespace SyroVik_ns
             switch (gainColorChannel)
             {
                 case MT9P031_Const.GainColorChannel.Green1GainColorChannel:
-                    rslt = WriteWord16(0x2B, vendorSetting);
+                    rslt = WriteWord16(MT9P031_Const.Green1Gain_reg43, vendorSetting);
                     break;
                 case MT9P031_Const.GainColorChannel.BlueGainColorChannel:
-                    rslt = WriteWord16(0x2C, vendorSetting);
+                    rslt = WriteWord16(MT9P031_Const.BlueGain_reg44, vendorSetting);
                     break;
                 case MT9P031_Const.GainColorChannel.RedGainColorChannel:
-                    rslt = WriteWord16(0x2D, vendorSetting);
+                    rslt = WriteWord16(MT9P031_Const.RedGain_reg45, vendorSetting);
                     break;
                 case MT9P031_Const.GainColorChannel.Green2GainColorChannel:
-                    rslt = WriteWord16(0x2E, vendorSetting);
+                    rslt = WriteWord16(MT9P031_Const.Green2Gain_reg46, vendorSetting);
                     break;
                 default:
                     rslt = false;

@@ -34,9 +34,9 @@ namespace SyroVik_ns
                 {
                     // Accepts 16 through 256 inclusive; 15 or 257 throws ArgumentException and
                     // leaves the previous value.
-                    if ((16 > value) || (256 < value))
+                    if ((MT9P031_Const.PLLConfig1.PLL_m_Factor_min > value) || (MT9P031_Const.PLLConfig1.PLL_m_Factor_max < value))
                         throw new ArgumentException("Bad value assignment to PLL_m_Factor.\n" +
-                            "Allowed range is " + (ushort)16 + " to " + (ushort)256 + "\n" +
+                            "Allowed range is " + MT9P031_Const.PLLConfig1.PLL_m_Factor_min + " to " + MT9P031_Const.PLLConfig1.PLL_m_Factor_max + "\n" +
                             "Value attempted was: " + value);
                     pvtPLL_m_Factor = value;
                 }
@@ -48,9 +48,9 @@ namespace SyroVik_ns
                 {
                     // A ushort is never below zero, so only the upper limit of 63 can reject a
                     // value.
-                    if ((0 > value) || (63 < value))
+                    if ((MT9P031_Const.PLLConfig1.PLL_n_Divider_min > value) || (MT9P031_Const.PLLConfig1.PLL_n_Divider_max < value))
                         throw new ArgumentException("Bad value assignment to PLL_n_Divider.\n" +
-                            "Allowed range is " + (ushort)0 + " to " + (ushort)63 + "\n" +
+                            "Allowed range is " + MT9P031_Const.PLLConfig1.PLL_n_Divider_min + " to " + MT9P031_Const.PLLConfig1.PLL_n_Divider_max + "\n" +
                             "Value attempted was: " + value);
                     pvtPLL_n_Divider = value;
                 }
@@ -61,9 +61,9 @@ namespace SyroVik_ns
                 set
                 {
                     // Only values above 31 can fail here, for the same unsigned reason.
-                    if ((0 > value) || (31 < value))
+                    if ((MT9P031_Const.PLLConfig2.PLL_p1_Divider_min > value) || (MT9P031_Const.PLLConfig2.PLL_p1_Divider_max < value))
                         throw new ArgumentException("Bad value assignment to PLL_p1_Divider.\n" +
-                            "Allowed range is " + (ushort)0 + " to " + (ushort)31 + ".\n" +
+                            "Allowed range is " + MT9P031_Const.PLLConfig2.PLL_p1_Divider_min + " to " + MT9P031_Const.PLLConfig2.PLL_p1_Divider_max + ".\n" +
                             "Value attempted was: " + value);
                     pvtPLL_p1_Divider = value;
                 }
