@@ -659,7 +659,7 @@ namespace SyroVik_ns
                 {
                     // A string descriptor starts with a length byte and a type byte, followed by
                     // UTF-16LE text, hence offset 2 and length minus 2.
-                    m_strManufacter = Encoding.Unicode.GetString(au8Buff, 2, (int)u32BytesRet - 2);
+                    m_strManufacter = Encoding.Unicode.GetString(au8Buff, 2, u32BytesRet - 2);
                 }
 
             }
@@ -672,7 +672,7 @@ namespace SyroVik_ns
                 u32BytesRet = 0;
                 if (false != usbCoreFuncs.GetDescriptor(u8DescriptorType, u8DescriptorIndex, iTransferLen, au8Buff, iBufferLen, out u32BytesRet))
                 {
-                    m_strProduct = Encoding.Unicode.GetString(au8Buff, 2, (int)u32BytesRet - 2);
+                    m_strProduct = Encoding.Unicode.GetString(au8Buff, 2, u32BytesRet - 2);
                 }
             }
 
@@ -683,7 +683,7 @@ namespace SyroVik_ns
                 u32BytesRet = 0;
                 if (false != usbCoreFuncs.GetDescriptor(u8DescriptorType, u8DescriptorIndex, iTransferLen, au8Buff, iBufferLen, out u32BytesRet))
                 {
-                    m_strSerialNumber = Encoding.Unicode.GetString(au8Buff, 2, (int)u32BytesRet - 2);
+                    m_strSerialNumber = Encoding.Unicode.GetString(au8Buff, 2, u32BytesRet - 2);
                 }
             }
         }
@@ -735,13 +735,13 @@ namespace SyroVik_ns
         public bool LedControllerWrite(byte ledId, byte brightness)
         {
             int iData = 0x0FF;
-            m_i2cControl.WriteOneByte(0x2A, iData);
+            m_i2cControl.WriteOneByte(I2C_Control.LED_I2C_ADDRESS, iData);
             Thread.Sleep(10);
             iData = ledId;
-            m_i2cControl.WriteOneByte(0x2A, iData);
+            m_i2cControl.WriteOneByte(I2C_Control.LED_I2C_ADDRESS, iData);
             Thread.Sleep(10);
             iData = brightness;
-            m_i2cControl.WriteOneByte(0x2A, iData);
+            m_i2cControl.WriteOneByte(I2C_Control.LED_I2C_ADDRESS, iData);
             Thread.Sleep(10);
             return (true);
         }
@@ -778,20 +778,20 @@ namespace SyroVik_ns
             // the M factor and its low byte the N divider; the second word is the P1 divider.
             // 0x1803 would give M = 0x18 and N = 0x03. speed must index both this table and the
             // text table.
-            UInt16 temp1 = MT9P031_Const.AptinaPixelClockSettings[speed * 2];
-            UInt16 temp2 = MT9P031_Const.AptinaPixelClockSettings[(speed * 2) + 1];
+            UInt16 pllConfig1 = MT9P031_Const.AptinaPixelClockSettings[speed * 2];
+            UInt16 pllConfig2 = MT9P031_Const.AptinaPixelClockSettings[(speed * 2) + 1];
             System.Diagnostics.Trace.WriteLine(String.Format(
                     "Selected PLL values: 0x{0:X04} and 0x{1:X04}.",
-                    temp1, temp2)
+                    pllConfig1, pllConfig2)
             );
 
-            UInt16 mfactor = (UInt16)(temp1 >> 8);
-            UInt16 ndivider = (UInt16)(temp1 & 0xFF);
-            UInt16 p1Divider = (UInt16)temp2;
+            UInt16 mfactor = (UInt16)(pllConfig1 >> MT9P031_Const.PLLConfig1.PLL_m_Factor_os8);
+            UInt16 ndivider = (UInt16)(pllConfig1 & 0xFF);
+            UInt16 p1Divider = pllConfig2;
 
-            PLL_Parameters m_pll_parameters = new PLL_Parameters(
+            PLL_Parameters pllParameters = new PLL_Parameters(
                 mfactor, ndivider, p1Divider);
-            bool retVal = m_MT9P031_Control.SetPLLParameters(m_pll_parameters);
+            bool retVal = m_MT9P031_Control.SetPLLParameters(pllParameters);
 
             System.Diagnostics.Trace.WriteLine(String.Format(
                 "Wrote WORD to image sensor.  m_factor = 0x{0:X04}, n_divider = 0x{1:X04}, p1_divider = 0x{2:X04}, result = {3}.",
@@ -896,14 +896,14 @@ namespace SyroVik_ns
             // = 30720 = MAX_DIGITAL_GAIN, i.e. 0x7860.
             if (value > 41)
             {
-                UInt16 digitalGain = (UInt16)value;
+                UInt16 digitalGain = value;
                 UInt16 analogGain = (UInt16)((MAX_ANALOG_GAIN * 2) + (MAX_ANALOG_GAIN));
                 //analog gain * 3
                 digitalGain -= 41;
                 // The product is truncated to 16 bits, so values of 297 and above wrap the digital
                 // field.
                 digitalGain = (UInt16)(digitalGain * 256);
-                g_gain = (UInt16)(digitalGain);
+                g_gain = digitalGain;
                 g_gain += analogGain;
                 g_gain |= 0x0040;
                 System.Diagnostics.Trace.WriteLine(String.Format(
@@ -912,7 +912,7 @@ namespace SyroVik_ns
             }
             else if (value > 25 && value <= 41)
             {
-                UInt16 analogGain = (UInt16)(value);
+                UInt16 analogGain = value;
                 analogGain -= 26;
                 //64(01000000) is bit 6 for 2 and 3 times analog gain
                 analogGain += 17;
@@ -923,10 +923,10 @@ namespace SyroVik_ns
             }
             else
             {
-                UInt16 analogGain = (UInt16)(value);
+                UInt16 analogGain = value;
                 analogGain -= RECOMMENDED_MIN_GLOBAL_GAIN_PARAMETER_VALUE;
                 analogGain += 8;
-                g_gain = (UInt16)(analogGain);
+                g_gain = analogGain;
                 System.Diagnostics.Trace.WriteLine(String.Format(
                     "LEVEL 1: value = {0}, analogGain = {1}", value, analogGain));
             }
@@ -970,35 +970,35 @@ namespace SyroVik_ns
             //(http://www.onsemi.com/pub_link/Collateral/MT9P031-D.PDF)
             //p. 101.  Recommended Register Settings "Revision 2" - "Preview" -  Updated: May 7 2010
 
-            //write PLL config
-            byte[] pllConfig2 = { 0x02, 0x00, 0x03, 0x1E, 0x03, 0xFF, 0x03, 0xFF };     //set PLL config from data sheet image sensor
+            //write window and PLL config
+            byte[] windowReg = { 0x02, 0x00, 0x03, 0x1E, 0x03, 0xFF, 0x03, 0xFF };     //row and column start and size from data sheet image sensor
             byte[] lockReg = { 0x00, 0x51 };
             byte[] normReg = { 0x00, 0x53 };
-            byte[] Misc_Control_reg = { 0x1B, 0x01, 0x00, 0x0D };
+            byte[] pllConfigReg = { 0x1B, 0x01, 0x00, 0x0D };
 
             // Each write must succeed before the next one runs. The 0x0051 and 0x0053 writes to
-            // the same target bracket the misc-control write, with 10 ms between steps. Failures
+            // the same target bracket the PLL config write, with 10 ms between steps. Failures
             // return silently, and InitBLC runs only after all four succeed.
-            if (!m_MT9P031_Control.Write(1, ref pllConfig2))
+            if (!m_MT9P031_Control.Write(MT9P031_Const.RowStart_reg1, ref windowReg))
             {
                 return;
             }
 
             System.Threading.Thread.Sleep(10);
-            if (!m_MT9P031_Control.Write(16, ref lockReg))
+            if (!m_MT9P031_Control.Write(MT9P031_Const.PLLControl_reg16, ref lockReg))
             {
                 return;
             }
             System.Threading.Thread.Sleep(10);
 
-            if (!m_MT9P031_Control.Write(17, ref Misc_Control_reg))
+            if (!m_MT9P031_Control.Write(MT9P031_Const.PLLConfig1_reg17, ref pllConfigReg))
             {
                 return;
             }
 
             System.Threading.Thread.Sleep(10);
 
-            if (!m_MT9P031_Control.Write(16, ref normReg))
+            if (!m_MT9P031_Control.Write(MT9P031_Const.PLLControl_reg16, ref normReg))
             {
                 return;
             }
