@@ -207,7 +207,7 @@ namespace GalbeTor {
 				// Write the header
 
 				m_headerByteArrayMaker.logContent = "Logger started. Tick unit = " + TimeStamp.NanoSecsPerTick.ToString() +
-					"ns. Resolution = " + ((double)1e9 / Convert.ToDouble(TimeStamp.Frequency)).ToString() + "ns.";
+					"ns. Resolution = " + (1e9 / Convert.ToDouble(TimeStamp.Frequency)).ToString() + "ns.";
 				// Resolution is 1e9 / Stopwatch.Frequency: 10,000,000 Hz gives 100 ns, 3,000,000
 				// Hz about 333 ns. These bytes are built once and cached, so each switched-to file
 				// gets this same header with this start time.

@@ -19,7 +19,7 @@ namespace GalbeTor {
 		// documentation says has a resolution of 100 ns., i.e. 1/(10MHz).  So, each tick
 		// amounts to 100ns, which may not be true on all systems.
 
-		static readonly double NANOSECS_PER_TICK = (double)100;
+		static readonly double NANOSECS_PER_TICK = 100;
 
 		// Conversions
 		// 10,000,000 ticks per second (10MHz reference)

@@ -226,7 +226,7 @@ namespace SyroVik_ns
                             // Frame data starts on the byte after the delimiter's last byte. If
                             // that was the final byte of this call, the loop ends and the next
                             // call copies from its first byte.
-                            startIndex = (int)++i;
+                            startIndex = ++i;
                             lengthToAppend = fullLength - startIndex;
                             break;
                         }

@@ -201,7 +201,7 @@ namespace SyroVik_ns
             // Load up the basic structures for calling WinUsb_ControlTransfer
             WINUSB_SETUP_PACKET setupPacket;
             // 0x40 | 0x80 gives 0xC0, a vendor device-to-host request.
-            setupPacket.RequestType = (Byte)(REQ_VENDOR | REQ_DEVICE_TO_HOST);
+            setupPacket.RequestType = REQ_VENDOR | REQ_DEVICE_TO_HOST;
             setupPacket.Request = VR_I2C_READb2;
             setupPacket.Value = 0;
             setupPacket.Index = (UInt16)I2C_Address;

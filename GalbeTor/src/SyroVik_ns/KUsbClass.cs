@@ -140,7 +140,7 @@ namespace SyroVik_ns
         {
           // Returns true only when the device returns every requested byte. A short reply returns
           // false, though the bytes it did send are already in u8Values.
-          if (u8ReadCount == (int)lengthTransferred) //  u8ReadCount=u8Values.lenght   
+          if (u8ReadCount == lengthTransferred) //  u8ReadCount=u8Values.lenght   
           {
             return true;
           }
@@ -194,7 +194,7 @@ namespace SyroVik_ns
         // succeeds. A failed switch skips the policy and returns false.
         int[] dat = new int[] { 3000 };  // maximum packet timeout in milliseconds.  3000 ms no response == USBD_STATUS == “USBD_STATUS_ CANCELLED” (0xC0010000)
         boolResult = m_usbk.SetPipePolicy(
-          (byte)0x82,  // EP2 IN
+          0x82,  // EP2 IN
           (int)PipePolicyType.PIPE_TRANSFER_TIMEOUT,
           Marshal.SizeOf(typeof(int)),
           dat);
@@ -251,7 +251,7 @@ namespace SyroVik_ns
       WINUSB_SETUP_PACKET _setupPacket;
       byte[] _databuf = new byte[2];
 
-      _setupPacket.RequestType = KUsbClass.REQ_VENDOR | KUsbClass.REQ_DEVICE_TO_HOST; ; //128 + 64 = 192   BYTE VendorRequest_TYPE
+      _setupPacket.RequestType = KUsbClass.REQ_VENDOR | KUsbClass.REQ_DEVICE_TO_HOST; //128 + 64 = 192   BYTE VendorRequest_TYPE
       _setupPacket.Request = VR_CODE_VERSION_GETbc;           //   188
       _setupPacket.Index = 0;    //  NONE!
       _setupPacket.Value = 0;  //  NONE!
@@ -333,7 +333,7 @@ namespace SyroVik_ns
      // Both factors are ints, so a chunk count of 65535 gives 65535 * 512 = 33,553,920 bytes, with
      // no ushort overflow. usbInData must hold at least this many bytes, because ReadPipe gets the
      // pointer with no length check.
-     int _transferLength = GPIF_READ_CHUNK_SIZE * (int)readCountChunks;  //    512 == CHUNK_SIZE
+     int _transferLength = GPIF_READ_CHUNK_SIZE * readCountChunks;  //    512 == CHUNK_SIZE
 
       //  CONTROL PACKET USED TO CONFIRM TO USB BUS THAT YOU ARE READY TO RECEIVE TERMINAL COUNT # BYTES
       _result = m_usbk.ControlTransfer(usbPacket_2, Marshal.UnsafeAddrOfPinnedArrayElement(_databuf, 0), 0, out _transferred, IntPtr.Zero);
@@ -359,7 +359,7 @@ namespace SyroVik_ns
           // fixed pins usbInData for the whole blocking read.
           fixed (byte* pInData = usbInData)
           {
-            _result = m_usbk.ReadPipe((byte)0x82, (IntPtr)pInData, _transferLength, out _transferred, IntPtr.Zero);
+            _result = m_usbk.ReadPipe(0x82, (IntPtr)pInData, _transferLength, out _transferred, IntPtr.Zero);
           }
         }
         catch (Win32Exception w32Ex)
