@@ -323,11 +323,11 @@ namespace GalbeTor
             string str = "";
 
             TmclReplyMessage tmclReplyMessage = null;
-            byte address = 0x00;
             byte type = 0x00;
+            byte motor = 0x00;
             int value = 0x0000;
             // Command 136 with type 0 is sent without the deck-lid check.
-            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.FIRMWARE_VERSION, address, type, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.FIRMWARE_VERSION, type, motor, value, ref tmclReplyMessage);
             if (tmclReplyMessage != null)
             {
                 byte[] rawReply = tmclReplyMessage.GetRawMessageBytes();
@@ -419,13 +419,12 @@ namespace GalbeTor
         {
             TmclReplyMessage tmclReplyMessage = null;
 
-            byte address = 0x08;
-            byte type = 0x01; //don't use 0 it marks the board with the default operational setting!
+            byte port = 0x08;
+            byte bank = 0x01; //don't use 0 it marks the board with the default operational setting!
             int value = 0x0000;
 
-            // The local named address goes into the type byte, and the local named type goes into
-            // the motor byte.
-            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.GIO, address, type, value, ref tmclReplyMessage);
+            // GIO takes the port in the type byte and the bank in the motor byte.
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.GIO, port, bank, value, ref tmclReplyMessage);
 
             // With no reply the message stays null, which counts as not connected.
             if (null == tmclReplyMessage)
@@ -646,16 +645,16 @@ namespace GalbeTor
         {
             TmclReplyMessage tmclReplyMessage = null;
 
-            byte address = 0x00;
+            byte bank = 0x00;
             int value = 0x0000;
 
-            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SGP, TMCL.GPAutoStartMode, address, value, ref tmclReplyMessage);
-            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SGP, TMCL.GPEndPolaritySwitch, address, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SGP, TMCL.GPAutoStartMode, bank, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SGP, TMCL.GPEndPolaritySwitch, bank, value, ref tmclReplyMessage);
 
 
             byte type = 0x00;
             value = 0x0001;
-            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SIO, type, address, value, ref tmclReplyMessage);
+            NonDeckCheckSendCmd(DEFAULT_ADDRESS, TMCL.Commands.SIO, type, bank, value, ref tmclReplyMessage);
 
             // Only the last reply survives. The earlier ones are overwritten in the same variable.
             System.Diagnostics.Trace.WriteLine(string.Format("--------- Enable ref. switch input pullups result = {0} --------------",  tmclReplyMessage.Status));
