@@ -39,7 +39,6 @@ namespace InstallUsbDrivers
 
                 Trace.WriteLine(String.Format("Diagnostics for usb drivers args = {0}", args[0]));
                 bool is64_bit = IntPtr.Size == 8;
-                string computer;
                 // args[0] must end with a path separator, since the subfolder name is appended
                 // directly; Process.Start takes the whole string as one file name, spaces included.
                 string cmd1 = $"{args[0]}SyberioScope_USB_Driver_PID1004\\InstallDriver.exe";
@@ -52,19 +51,13 @@ namespace InstallUsbDrivers
                 // Installers run strictly one after another; the second starts only after the
                 // first exits, whatever its exit code.
                 p1.WaitForExit();
-                int ecode = p1.ExitCode;
-                string installedLog1 =
-                    $"Installed LibUsbK USB driver (PID = 1004).  Exit code = {ecode}.";
-                Results.WriteLine(installedLog1);
+                Results.WriteLine($"Installed LibUsbK USB driver (PID = 1004).  Exit code = {p1.ExitCode}.");
 
                 string cmd2 = $"{args[0]}SyberioScope_USB_Driver_PID8613\\InstallDriver.exe";
                 Results.WriteLine(string.Format("Installing LibUsbK USB driver (PID = 8613), path = {0}.", cmd2));
                 Process p2 = Process.Start(cmd2);
                 p2.WaitForExit();
-                int ecode2 = p2.ExitCode;
-                string installedLog2 =
-                    $"Installed LibUsbK USB driver (PID = 8613).  Exit code = {ecode2}.";
-                Results.WriteLine(installedLog2);
+                Results.WriteLine($"Installed LibUsbK USB driver (PID = 8613).  Exit code = {p2.ExitCode}.");
 
                 Process myprocess = new Process();
                 // Shell execute must be off for the output streams to be redirected.
@@ -82,10 +75,8 @@ namespace InstallUsbDrivers
                 Results.WriteLine(trinamicinf);
                 myprocess.StartInfo.Arguments = $" -a \"{trinamicinf}\"";
 
-                string trinamic1 = $"Trinamic driver installation command line: {myprocess.StartInfo.Arguments}";
-                string trinamic2 = $"Trinamic driver installation filename: {myprocess.StartInfo.FileName}";
-                Results.WriteLine(trinamic1);
-                Results.WriteLine(trinamic2);
+                Results.WriteLine($"Trinamic driver installation command line: {myprocess.StartInfo.Arguments}");
+                Results.WriteLine($"Trinamic driver installation filename: {myprocess.StartInfo.FileName}");
 
                 myprocess.Start();
                 // Standard error is drained in the background and discarded, and standard output
@@ -100,8 +91,7 @@ namespace InstallUsbDrivers
 
                 // The OS line and arguments are written last, so they are missing from the log if
                 // any earlier step throws.
-                computer = string.Format("OS: {0}, {1}", Environment.OSVersion, is64_bit ? "64-bit" : "32-bit");
-                Results.WriteLine(computer);
+                Results.WriteLine(string.Format("OS: {0}, {1}", Environment.OSVersion, is64_bit ? "64-bit" : "32-bit"));
                 foreach (string t in args)
                 {
                     Results.WriteLine($"Arg: {t}");
